@@ -1,7 +1,5 @@
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Core.Bill;
-using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Permission.Objects;
 using Kingdee.BOS.Core.Report;
@@ -13,9 +11,6 @@ using Kingdee.K3.Core.BD;
 using Kingdee.K3.Core.BD.ServiceArgs;
 using Kingdee.K3.Core.MFG.EntityHelper;
 using Kingdee.K3.Core.MFG.ENG.BomExpand;
-using Kingdee.K3.Core.MFG.ENG.ParamOption;
-using Kingdee.K3.Core.MFG.PLN.BomExpand;
-using Kingdee.K3.Core.MFG.PLN.MRP;
 using Kingdee.K3.Core.MFG.PRD.ParamOption;
 using Kingdee.K3.MFG.App;
 using Kingdee.K3.MFG.Contracts;

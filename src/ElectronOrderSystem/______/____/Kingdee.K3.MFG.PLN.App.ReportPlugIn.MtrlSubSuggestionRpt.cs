@@ -13,7 +13,6 @@ using Kingdee.BOS.Util;
 using Kingdee.K3.Core.MFG.EntityHelper;
 using Kingdee.K3.MFG.App;
 using Kingdee.K3.MFG.Contracts;
-using Kingdee.K3.MFG.PLN.Common.BusinessEntity;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

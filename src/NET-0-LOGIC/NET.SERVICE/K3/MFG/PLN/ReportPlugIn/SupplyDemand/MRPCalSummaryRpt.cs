@@ -1,6 +1,6 @@
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Core.Enums.BOSEnums;
+using static Kingdee.BOS.Core.Enums.BOSEnums;
 using Kingdee.BOS.Core.List;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.FieldElement;
@@ -11,7 +11,6 @@ using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
 using Kingdee.K3.BD.ServiceHelper;
 using Kingdee.K3.Core.MFG.ENG.BomExpand;
-using Kingdee.K3.Core.MFG.ENG.ParamOption;
 using Kingdee.K3.Core.MFG.EntityHelper;
 using Kingdee.K3.Core.MFG.PRD.ParamOption;
 using Kingdee.K3.MFG.App;
