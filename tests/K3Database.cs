@@ -11,11 +11,12 @@ namespace ReportPlugIn.Tests
     /// <summary>
     /// A fresh database built from stubs/db/k3cloud.sql for one test class, on the server that K3CLOUD_DB names.
     /// </summary>
-    public sealed class K3Database : IDisposable
+    public class K3Database : IDisposable
     {
         private readonly NpgsqlConnectionStringBuilder server;
 
-        public K3Database()
+        /// <param name="rows">the rows the test class's job needs</param>
+        public K3Database(string rows)
         {
             this.server = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("K3CLOUD_DB") ?? ReportRunner.DefaultConnectionString);
             string name = "k3test_" + Guid.NewGuid().ToString("N").Substring(0, 16);
@@ -23,6 +24,7 @@ namespace ReportPlugIn.Tests
             this.server.Database = name;
             this.Context = new Context(this.server.ConnectionString);
             this.Execute(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "db", "k3cloud.sql")));
+            this.Execute(rows);
         }
 
         public Context Context { get; }

@@ -4,15 +4,11 @@ using Xunit;
 
 namespace ReportPlugIn.Tests
 {
-    public class WriteOffResultRptTest : IClassFixture<K3Database>
+    public class WriteOffResultRptTest : IClassFixture<WriteOffResultRptTest.Rows>
     {
-        private readonly K3Database db;
-
-        public WriteOffResultRptTest(K3Database db)
+        public class Rows : K3Database
         {
-            this.db = db;
-            db.Execute(@"
-TRUNCATE T_PLN_WRITEOFF, T_BD_MATERIAL, T_BD_MATERIAL_L, T_BD_UNIT, T_BD_UNIT_L, T_BD_CUSTOMER_L, T_PLN_FORECAST, T_PLN_FORECASTENTRY;
+            public Rows() : base(@"
 INSERT INTO T_BD_UNIT VALUES (10, 2); INSERT INTO T_BD_UNIT_L (FUNITID, FNAME) VALUES (10, '个');
 INSERT INTO T_BD_MATERIAL (FMATERIALID, FNUMBER) VALUES (100, 'M001'), (101, 'M002');
 INSERT INTO T_BD_MATERIAL_L (FMATERIALID, FNAME, FSPECIFICATION) VALUES (100, '螺栓', 'M8'), (101, '螺母', 'M6');
@@ -23,7 +19,16 @@ INSERT INTO T_PLN_WRITEOFF (FID, FWRITEOFFORGID, FSONO, FSOENTRYSEQ, FSODOCUMENT
     FMATERIALID, FBASEUNITID, FWRITEOFFQTY, FUNWRITEOFFSOQTY, FDEMANDDATE) VALUES
 (1, 1, 'SO001', 1, 'C', 7, 'FO001', 1, 50, 500, 100, 10, 30, 5, '2026-01-10'),
 (2, 1, 'SO002', 0, 'A', 7, 'FO001', 1, 50, 500, 101, 10, 12, 0, '2026-02-10'),
-(3, 2, 'SO003', 1, 'C', 7, 'FO001', 1, 50, 500, 100, 10, 8, 0, '2026-01-10');");
+(3, 2, 'SO003', 1, 'C', 7, 'FO001', 1, 50, 500, 100, 10, 8, 0, '2026-01-10');")
+            {
+            }
+        }
+
+        private readonly K3Database db;
+
+        public WriteOffResultRptTest(Rows db)
+        {
+            this.db = db;
         }
 
         [Fact]
