@@ -1,0 +1,1 @@
+SELECT T.*, {0} INTO {1} FROM {2} T
