@@ -976,7 +976,7 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 
             if (filter.FilterParameter.SortString.Trim().Length > 0)
             {
-                KSQL_SEQ = KSQL_SEQ_BAK + "," + string.Format(KSQL_SEQ, filter.FilterParameter.SortString);
+                KSQL_SEQ = string.Format(KSQL_SEQ, KSQL_SEQ_BAK + "," + filter.FilterParameter.SortString);
             }
             else
             {
