@@ -56,7 +56,8 @@ namespace Kingdee.BOS.Util
                 string text = ((string)value).Trim();
                 return (T)(object)(text == "1" || StringUtils.EqualsIgnoreCase(text, "true"));
             }
-            if (value is string && string.IsNullOrWhiteSpace((string)value))
+            if ((value is string && string.IsNullOrWhiteSpace((string)value)) || !(value is IConvertible)
+                || !typeof(IConvertible).IsAssignableFrom(typeof(T)))
             {
                 return defaultValue;
             }
