@@ -67,7 +67,6 @@ namespace Kingdee.BOS
         public string this[int lcid]
         {
             get { string value; return this.values.TryGetValue(lcid, out value) ? value : null; }
-            set { this.values[lcid] = value; }
         }
 
         public override string ToString()

@@ -75,10 +75,10 @@ namespace Kingdee.BOS.App.Data
             }
         }
 
-        public static DataSet ExecuteDataSet(Context ctx, string sql, params SqlParam[] parameters)
+        public static DataSet ExecuteDataSet(Context ctx, string sql)
         {
             DataTable table = new DataTable();
-            using (IDataReader reader = ExecuteReader(ctx, sql, parameters))
+            using (IDataReader reader = ExecuteReader(ctx, sql))
             {
                 for (int i = 0; i < reader.FieldCount; i++)
                 {

@@ -86,7 +86,7 @@ namespace Kingdee.BOS.Contracts.Report
         /// 过滤条件 JSON：CustomFilter、CustomParams、ParameterData、ColumnInfo、FilterString、SortString、
         /// BaseDataTempTable、StartRow、EndRow
         /// </summary>
-        public static IRptParams ParseFilter(string json)
+        private static IRptParams ParseFilter(string json)
         {
             JsonElement root = JsonDocument.Parse(json).RootElement;
             RptParams filter = new RptParams();

@@ -156,10 +156,7 @@ namespace Kingdee.K3.Core.MFG.PRD.ParamOption
     {
         public MemMoConfirmOption(FormMetadata formMetadata)
         {
-            this.FormMetadata = formMetadata;
         }
-
-        public FormMetadata FormMetadata { get; }
 
         public string BomExpandId { get; set; }
 
@@ -209,19 +206,18 @@ namespace Kingdee.K3.Core.BD
     /// </summary>
     public class UnitConvert
     {
+        private readonly decimal numerator;
+        private readonly decimal denominator;
+
         public UnitConvert(decimal numerator, decimal denominator)
         {
-            this.ConvertNumerator = numerator;
-            this.ConvertDenominator = denominator;
+            this.numerator = numerator;
+            this.denominator = denominator;
         }
-
-        public decimal ConvertNumerator { get; }
-
-        public decimal ConvertDenominator { get; }
 
         public decimal ConvertQty(decimal qty)
         {
-            return qty * this.ConvertNumerator / this.ConvertDenominator;
+            return qty * this.numerator / this.denominator;
         }
     }
 }

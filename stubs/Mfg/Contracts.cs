@@ -76,7 +76,7 @@ namespace Kingdee.K3.MFG.Contracts.PLN
                     continue;
                 }
                 DynamicObjectType head = info.GetDynamicObjectType();
-                DynamicObjectType owner = material.DynamicProperty == null ? head : FindOwner(head, material.DynamicProperty);
+                DynamicObjectType owner = FindOwner(head, material.DynamicProperty);
                 string sql = owner == head
                     ? string.Format("SELECT H.{0} AS FSRCBILLNO, 0 AS FSRCSEQ, H.{1} AS FSRCMATERIALID FROM {2} H WHERE H.{3}=@InterId",
                         billNo.FieldName, material.FieldName, head.TableName, head.PkColumn)
@@ -181,7 +181,6 @@ INNER JOIN T_BD_MATERIAL M ON M.FMATERIALID=C.FMATERIALID WHERE C.FID=@BomId ORD
                     row["MaterialId_Id"] = Convert.ToInt64(child["FMATERIALID"]);
                     row["MaterialId"] = AppServiceContext.ViewService.LoadSingle(ctx, child["FMATERIALID"], materialType);
                     row["BomId_Id"] = childBomId;
-                    row["BomLevel"] = bom.Item2;
                     rows.Add(row);
                     boms.Enqueue(Tuple.Create(childBomId, bom.Item2 + 1));
                 }
