@@ -89,6 +89,7 @@ INSERT INTO T_MRP_NETADJUSTDATA (FDETAILID, FENTRYID, FADJTYPE, FRELATIONFORMID,
         {
             var result = this.db.Run<MtrlSupplyDemandExpRpt>("{'CustomFilter': {'OrgId': [], 'QueryObject': [], 'ExceptionType': ''}}");
             Assert.Equal(new object[] { "50", "11", "16" }, result.Column("FExpCode"));
+            Assert.Equal("MRP001", result.Title("FHeadMrpBillNo"));
 
             result = this.db.Run<MtrlSupplyDemandExpRpt>(@"{'CustomFilter': {'OrgId': [], 'QueryObject': [], 'ExceptionType': ''},
                 'CustomParams': {'ParentFormId': 'PLN_MtrlSupplyDemandRpt', 'ParentReportFilter': {'CustomFilter': {'ComputeId': 'C0', 'MrpBillNo': 'MRP000'}},

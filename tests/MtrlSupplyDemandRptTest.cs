@@ -26,6 +26,8 @@ INSERT INTO T_BAS_ASSISTANTDATAENTRY_L (FENTRYID, FDATAVALUE) VALUES (900, '红�
 INSERT INTO T_BD_FLEXSITEMDETAILV (FID, FF100001) VALUES (5, 900);
 INSERT INTO T_ENG_BOM (FID, FNUMBER, FMATERIALID, FUSEORGID) VALUES (1000, 'BOM001', 100, 1);
 INSERT INTO T_ENG_BOMCHILD VALUES (1, 1000, 102);
+INSERT INTO T_MRP_COMPUTEBILL (FID, FBILLNO, FPLANSCHEMAID) VALUES ('C1', 'MRP001', 7);
+INSERT INTO T_PLN_MRPOPTION_L (FID, FNAME) VALUES (7, '主方案');
 INSERT INTO T_PLN_MTRLDSDETAILDATA (FCOMPUTEID, FMATERIALID, FMATERIALMASTERID, FBASEUNITID) VALUES ('C1', 100, 100, 10);
 INSERT INTO T_MRP_SUPPLYDATA (FENTRYID, FCOMPUTEID, FMATERIALID, FBOMID) VALUES ('S1', 'C1', 100, 1000);
 INSERT INTO T_PLN_MTRLDSSUMMARYDATA (FCOMPUTEID, FGROUPID, FMATERIALMASTERID, FMATERIALNUMBER, FMATERIALERPCLSID, FBASEUNITID, FMTONO,
@@ -80,6 +82,17 @@ INSERT INTO T_PLN_MTRLDSSUMMARYDATA (FCOMPUTEID, FGROUPID, FMATERIALMASTERID, FM
             result = this.db.Run<MtrlSupplyDemandRpt>(@"{'CustomFilter': {'ComputeId': 'C1'},
                 'CustomParams': {'OpenParameter': {'ParentFormId': 'PLN_PLANORDER', 'LstMaterialId': ['102']}}}");
             Assert.Equal(new object[] { "M003" }, result.Column("FMATERIALNUMBER"));
+        }
+
+        [Fact]
+        public void AComputeFromTheOpenParameterGivesTheRowsAndThePlanSchemeTitle()
+        {
+            var result = this.db.Run<MtrlSupplyDemandRpt>(@"{'CustomFilter': {'MulOrgId': []},
+                'CustomParams': {'OpenParameter': {'ComputeId': 'C1', 'ComputerNo': 'MRP001'}}}");
+
+            Assert.Equal(new object[] { "M001", "M003", "M004" }, result.Column("FMATERIALNUMBER"));
+            Assert.Equal("主方案", result.Title("FPlanSchemeId"));
+            Assert.Equal("MRP001", result.Title("FMrpBillNo"));
         }
 
         [Fact]

@@ -64,7 +64,6 @@ namespace Kingdee.BOS.Contracts.Report
             IRptParams filter = ParseFilter(filterJson);
             ReportResult result = new ReportResult
             {
-                Titles = plugin.GetReportTitles(filter),
                 Header = plugin.GetReportHeaders(filter),
                 SummaryFields = plugin.GetSummaryColumnInfo(filter)
             };
@@ -72,6 +71,7 @@ namespace Kingdee.BOS.Contracts.Report
             try
             {
                 plugin.BuilderReportSqlAndTempTable(filter, tableName);
+                result.Titles = plugin.GetReportTitles(filter);
                 result.Rows = plugin.GetReportData(tableName, filter);
             }
             finally
