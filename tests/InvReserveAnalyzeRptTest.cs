@@ -39,7 +39,18 @@ INSERT INTO T_PLN_RESERVELINK (FID, FDEMANDFORMID, FINTDEMANDID, FINTDEMANDENTRY
 (12, 'SAL_SaleOrder', 60, 600, 'SO001', 1, '2026-03-05', 100, '1', 1, 'PLN_FORECAST', 'FO001', 501),
 (13, 'PLN_RESERVE', 90, 900, 'RB001', 1, '2026-03-05', 100, '1', 1, 'PLN_RESERVE', 'RB001', 900);
 INSERT INTO T_PLN_RESERVELINKENTRY (FENTRYID, FID, FSUPPLYFORMID, FSUPPLYINTERID, FBASEQTY, FSECQTY) VALUES
-(111, 11, 'STK_Inventory', 'INV1', 30, 3), (121, 12, 'STK_Inventory', 'INV1', 20, 2), (131, 13, 'STK_Inventory', 'INV1', 10, 1);")
+(111, 11, 'STK_Inventory', 'INV1', 30, 3), (121, 12, 'STK_Inventory', 'INV1', 20, 2), (131, 13, 'STK_Inventory', 'INV1', 10, 1);
+INSERT INTO T_STK_INVENTORY (FID, FMATERIALID, FSTOCKORGID, FSTOCKID, FSTOCKSTATUSID, FSTOCKUNITID, FBASEUNITID, FBASEQTY, FSECQTY)
+    VALUES ('INV2', 100, 2, 2, 1, 11, 10, 200, 20);
+INSERT INTO T_PLN_RESERVELINK (FID, FDEMANDFORMID, FINTDEMANDID, FINTDEMANDENTRYID, FDEMANDBILLNO, FDEMANDORGID, FDEMANDDATE, FMATERIALID,
+    FRESERVETYPE, FPRIORITY) VALUES
+(21, 'SAL_SaleOrder', 60, 600, 'SO021', 2, '2026-04-01', 100, '1', 1), (22, 'PRD_PPBOM', 1, 101, 'PPBOM022', 2, '2026-04-02', 100, '1', 1),
+(23, 'SAL_SaleOrder', 60, 600, 'SO023', 2, '2026-04-03', 100, '1', 1), (24, 'PRD_PPBOM', 1, 101, 'PPBOM024', 2, '2026-04-04', 100, '1', 1);
+INSERT INTO T_PLN_RESERVELINKENTRY (FENTRYID, FID, FSUPPLYFORMID, FSUPPLYINTERID, FBASEQTY, FSECQTY) VALUES
+(211, 21, 'STK_Inventory', 'INV2', 40, 4), (221, 22, 'STK_Inventory', 'INV2', 30, 3), (231, 23, 'STK_Inventory', 'INV2', 20, 2), (241, 24, 'STK_Inventory', 'INV2', 10, 1);
+-- a live database's statistics, with more stocks than report rows
+INSERT INTO T_BD_STOCK_L (FSTOCKID, FNAME) SELECT 100 + g, 'S' || g FROM generate_series(1, 40) g;
+ANALYZE T_BD_STOCK_L;")
             {
             }
         }
@@ -71,6 +82,15 @@ INSERT INTO T_PLN_RESERVELINKENTRY (FENTRYID, FID, FSUPPLYFORMID, FSUPPLYINTERID
             Assert.Equal("生产用料清单;销售订单;手工锁库", result.Title("FDemandType"));
             Assert.Equal("全部", result.Title("FMaterialScope"));
             Assert.Equal(new[] { "FSecQty", "FBaseDemandQty" }, result.SummaryFields.ConvertAll(f => f.FieldName));
+        }
+
+        [Fact]
+        public void TheAvailableQuantityRunsInReportOrderAcrossOrganisations()
+        {
+            var result = this.db.Run<InvReserveAnalyzeRpt>("{'CustomFilter': {'StockOrgId': '1,2', 'DemandType': 'PRD_PPBOM,SAL_SaleOrder,STK_Inventory'}}");
+
+            Assert.Equal(new object[] { null, "PPBOM001", "SO001", null, "SO021", "PPBOM022", "SO023", "PPBOM024" }, result.Column("FDEMANDBILLNO"));
+            Assert.Equal(new object[] { 100m, 70m, 50m, 200m, 160m, 130m, 110m, 100m }, result.Column("FBASEAVBQTY"));
         }
 
         [Fact]

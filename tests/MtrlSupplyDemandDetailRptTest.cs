@@ -38,7 +38,8 @@ INSERT INTO T_PLN_MTRLDSDETAILDATA (FCOMPUTEID, FDATATYPE, FMATERIALID, FMATERIA
 ('C1', 'P3', 100, 100, 'M001', ' ', 1, '2026-04-01', 'PLN_PLANORDER', 'PLO006', '6', ' ', 0, 10, 0, 0, ' ', '2'),
 ('C1', 'X1', 100, 100, 'M001', ' ', 1, '2026-04-01', 'PLN_PLANORDER', 'PLO007', '7', ' ', 9, 10, 0, 0, ' ', '2'),
 ('C1', 'P3', 101, 101, 'M002', ' ', 1, '2026-04-01', 'PLN_PLANORDER', 'PLO008', '8', ' ', 3, 10, 0, 0, ' ', '2'),
-('S1', 'P3', 100, 100, 'M001', ' ', 1, '2026-04-01', 'PLN_PLANORDER', 'PLO005', '5', ' ', 12, 10, 0, 7, ' ', '2');")
+('S1', 'P3', 100, 100, 'M001', ' ', 1, '2026-04-01', 'PLN_PLANORDER', 'PLO005', '5', ' ', 12, 10, 0, 7, ' ', '2');
+UPDATE T_PLN_MTRLDSDETAILDATA SET FMATERIALERPCLSID = '1' WHERE FMATERIALID = 100;")
             {
             }
         }
@@ -69,6 +70,15 @@ INSERT INTO T_PLN_MTRLDSDETAILDATA (FCOMPUTEID, FDATATYPE, FMATERIALID, FMATERIA
             Assert.Equal(new object[] { "总厂", "总厂", "总厂" }, result.Column("FDSORGNAME"));
             Assert.Equal("M001(螺栓)--M001(螺栓)", result.Title("FMaterialScope"));
             Assert.Equal("MRP001", result.Title("FMrpBillNo"));
+        }
+
+        [Fact]
+        public void AMaterialEndWithAnErpClassKeepsTheRowsOfThatClass()
+        {
+            var result = this.db.Run<MtrlSupplyDemandDetailRpt>(@"{'CustomFilter': {'ComputeId': 'C1', 'MulOrgId': [],
+                'MaterialEnd': {'Number': 'M002', 'Name': '螺母'}, 'MtrlCategory': '1'}}");
+
+            Assert.Equal(new object[] { "SO001", "INV1", "PLO005" }, result.Column("FDSBILLNO"));
         }
 
         [Fact]

@@ -490,7 +490,7 @@ FROM {reservelink} TRE INNER JOIN {in_Ids} TT ON TT.FID=TRE.FID AND TRE.FGENERAT
                         }
                         if (endCode.Length > 0)
                         {
-                            sqlBox.Append("AND DD.FMATERIALNUMBER <= @MaterialNumberEnd");
+                            sqlBox.AppendLine("AND DD.FMATERIALNUMBER <= @MaterialNumberEnd");
                             sqlParas.Add(new SqlParam("@MaterialNumberEnd", KDDbType.String, endCode));
                         }
                     }

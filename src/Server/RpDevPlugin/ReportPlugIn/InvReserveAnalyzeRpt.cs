@@ -166,7 +166,7 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
         private void UpdateRptCalData(string tableName)
         {
             // 1.如果没记录直接,返回
-            string sqlquery = string.Format("SELECT * FROM {0}", tableName);
+            string sqlquery = string.Format("SELECT * FROM {0} ORDER BY FIDENTITYID", tableName);
             DataSet dsData = AppServiceContext.DbUtils.ExecuteDataSet(this.Context, sqlquery);
             if (dsData.Tables.Count <= 0)
             {
