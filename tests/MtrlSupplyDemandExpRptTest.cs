@@ -18,6 +18,8 @@ INSERT INTO T_PRD_MO (FID, FBILLNO, FDOCUMENTSTATUS) VALUES (30, 'MO001', 'C');
 INSERT INTO T_PRD_MOENTRY (FENTRYID, FID, FSEQ, FMATERIALID) VALUES (300, 30, 2, 100);
 INSERT INTO T_PLN_PLANORDER (FID, FBILLNO, FMATERIALID, FSUPPLIERID, FDOCUMENTSTATUS) VALUES (5, 'PLO005', 101, 9, 'B');
 INSERT INTO T_PLN_PLANORDER_B VALUES (5, 3);
+INSERT INTO T_PRD_FEEDMTRL (FID, FBILLNO) VALUES (90, 'BL-090');
+INSERT INTO T_PRD_FEEDMTRLENTRY (FENTRYID, FID, FSEQ, FMATERIALID) VALUES (901, 90, 2, 101);
 INSERT INTO T_BD_SUPPLIER_L (FSUPPLIERID, FNAME) VALUES (9, '五金供应商');
 INSERT INTO V_BD_BUYER_L (FID, FNAME) VALUES (3, '张三');
 INSERT INTO T_MRP_COMPUTEBILL (FID, FBILLNO) VALUES ('C0', 'MRP000'), ('C1', 'MRP001');
@@ -27,7 +29,8 @@ INSERT INTO T_MRP_EXCEPTIONDATA (FENTRYID, FCOMPUTEID, FEXCEPTIONTYPE, FMATERIAL
 ('E1', 'C1', '10', 100, 1, 'PRD_MO', '30', '300', 'MO001', 10, 40),
 ('E2', 'C1', '50', 101, 1, 'PLN_PLANORDER', '5', '0', 'PLO005', 10, 30),
 ('E3', 'C1', '99', 101, 1, 'PLN_PLANORDER', '5', '0', 'PLO005', 10, 30),
-('E4', 'C0', '50', 100, 1, 'PRD_MO', '30', '300', 'MO001', 10, 40);
+('E4', 'C0', '50', 100, 1, 'PRD_MO', '30', '300', 'MO001', 10, 40),
+('E5', 'C0', '25', 101, 1, 'PRD_FeedMtrl', '90', '901', 'BL-090', 10, 5);
 INSERT INTO T_MRP_NETADJUSTDATA (FDETAILID, FENTRYID, FADJTYPE, FRELATIONFORMID, FSTARTDATE, FADJSTARTDATE, FDATETIME, FADJDATETIME,
     FADJDAYS, FBASEADJQTY) VALUES
 (1, 'E1', '16', 'PRD_MO', '2026-03-01', '2026-03-03', '2026-03-10', '2026-03-12', 2, 40),
@@ -72,6 +75,17 @@ INSERT INTO T_MRP_NETADJUSTDATA (FDETAILID, FENTRYID, FADJTYPE, FRELATIONFORMID,
             Assert.Equal(new object[] { "11" }, result.Column("FExpCode"));
             Assert.Equal("提前需;无BOM", result.Title("FExceptionType"));
             Assert.Equal("生产订单", result.Title("FQueryObject"));
+        }
+
+        [Fact]
+        public void ExceptionTypesWithoutACaptionShowTheirCodeAndAFeedBillItsNumberAndSeq()
+        {
+            var result = this.db.Run<MtrlSupplyDemandExpRpt>("{'CustomFilter': {'ComputeId': 'C0', 'OrgId': [], 'QueryObject': [], 'ExceptionType': '25,96'}}");
+
+            Assert.Equal(new object[] { "25" }, result.Column("FExpCode"));
+            Assert.Equal(new object[] { "25" }, result.Column("FExpInfoDescription"));
+            Assert.Equal(new object[] { "BL-090/2" }, result.Column("FBillNOAndSeq"));
+            Assert.Equal("25;96", result.Title("FExceptionType"));
         }
 
         [Fact]

@@ -262,7 +262,10 @@ WHERE M.FMASTERID=@MasterId AND B.FUSEORGID=@OrgId ORDER BY B.FNUMBER";
             { "16", "延后供" },
             { "20", "全部取消" },
             { "21", "部分取消" },
-            { "50", "无BOM" }
+            { "50", "无BOM" },
+            // 报表列出的例外类型 25、96 在插件里没有名称，以代码本身显示，同 GetExceptionShowForReport 对未知代码的显示
+            { "25", "25" },
+            { "96", "96" }
         };
 
         public static string GetExceptionShowForReport(DynamicObject data, out string exceptionCode, bool isAdjust = false)
