@@ -23,21 +23,11 @@ namespace ReportPlugIn.Tests
             this.Admin("CREATE DATABASE " + name);
             this.server.Database = name;
             this.Context = new Context(this.server.ConnectionString);
-            this.Execute(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "db", "k3cloud.sql")));
-            this.Execute(rows);
+            Execute(this.server.ConnectionString, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "db", "k3cloud.sql")));
+            Execute(this.server.ConnectionString, rows);
         }
 
         public Context Context { get; }
-
-        public void Execute(string sql)
-        {
-            using (NpgsqlConnection conn = new NpgsqlConnection(this.server.ConnectionString))
-            using (NpgsqlCommand cmd = new NpgsqlCommand(sql, conn))
-            {
-                conn.Open();
-                cmd.ExecuteNonQuery();
-            }
-        }
 
         public ReportResult Run<TPlugIn>(string filterJson)
         {
@@ -52,8 +42,12 @@ namespace ReportPlugIn.Tests
 
         private void Admin(string sql)
         {
-            NpgsqlConnectionStringBuilder admin = new NpgsqlConnectionStringBuilder(this.server.ConnectionString) { Database = "postgres" };
-            using (NpgsqlConnection conn = new NpgsqlConnection(admin.ConnectionString))
+            Execute(new NpgsqlConnectionStringBuilder(this.server.ConnectionString) { Database = "postgres" }.ConnectionString, sql);
+        }
+
+        private static void Execute(string connectionString, string sql)
+        {
+            using (NpgsqlConnection conn = new NpgsqlConnection(connectionString))
             using (NpgsqlCommand cmd = new NpgsqlCommand(sql, conn))
             {
                 conn.Open();

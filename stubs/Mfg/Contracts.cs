@@ -76,7 +76,7 @@ namespace Kingdee.K3.MFG.Contracts.PLN
                     continue;
                 }
                 DynamicObjectType head = info.GetDynamicObjectType();
-                DynamicObjectType owner = FindOwner(head, material.DynamicProperty);
+                DynamicObjectType owner = material.Entity.DynamicObjectType;
                 string sql = owner == head
                     ? string.Format("SELECT H.{0} AS FSRCBILLNO, 0 AS FSRCSEQ, H.{1} AS FSRCMATERIALID FROM {2} H WHERE H.{3}=@InterId",
                         billNo.FieldName, material.FieldName, head.TableName, head.PkColumn)
@@ -100,15 +100,6 @@ namespace Kingdee.K3.MFG.Contracts.PLN
                 }
             }
             return result;
-        }
-
-        private static DynamicObjectType FindOwner(DynamicObjectType type, DynamicProperty property)
-        {
-            if (type.Properties.Contains(property))
-            {
-                return type;
-            }
-            return type.Properties.Where(p => p.ItemType != null).Select(p => FindOwner(p.ItemType, property)).FirstOrDefault(t => t != null);
         }
     }
 
