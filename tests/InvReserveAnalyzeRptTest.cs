@@ -18,6 +18,7 @@ INSERT INTO T_BD_UNITCONVERTRATE (FMATERIALID, FCURRENTUNITID, FDESTUNITID, FCON
 INSERT INTO T_BD_MATERIAL (FMATERIALID, FNUMBER, FMASTERID) VALUES (100, 'M001', 100);
 INSERT INTO T_BD_MATERIAL_L (FMATERIALID, FNAME) VALUES (100, '螺栓');
 INSERT INTO T_BD_MATERIALSTOCK VALUES (100, 1, 10);
+INSERT INTO T_BD_STOCK VALUES (1, 'CK02'), (2, 'CK01');
 INSERT INTO T_BD_STOCK_L (FSTOCKID, FNAME) VALUES (1, '原料仓'), (2, '成品仓');
 INSERT INTO T_BD_STOCKSTATUS VALUES (1, '1');
 INSERT INTO T_BAS_FLEXVALUESDETAIL VALUES (77, 501, 502), (78, 503, NULL);
@@ -85,12 +86,16 @@ ANALYZE T_BD_STOCK_L;")
         }
 
         [Fact]
-        public void TheAvailableQuantityRunsInReportOrderAcrossOrganisations()
+        public void TheAvailableQuantityRunsInReportOrderAcrossOrganisationsAndAStockRangeGoesByStockNumber()
         {
             var result = this.db.Run<InvReserveAnalyzeRpt>("{'CustomFilter': {'StockOrgId': '1,2', 'DemandType': 'PRD_PPBOM,SAL_SaleOrder,STK_Inventory'}}");
 
             Assert.Equal(new object[] { null, "PPBOM001", "SO001", null, "SO021", "PPBOM022", "SO023", "PPBOM024" }, result.Column("FDEMANDBILLNO"));
             Assert.Equal(new object[] { 100m, 70m, 50m, 200m, 160m, 130m, 110m, 100m }, result.Column("FBASEAVBQTY"));
+
+            result = this.db.Run<InvReserveAnalyzeRpt>(@"{'CustomFilter': {'StockOrgId': '1,2', 'DemandType': 'PRD_PPBOM,SAL_SaleOrder,STK_Inventory',
+                'BeginStockId': {'ID': 1, 'Number': 'CK02', 'Name': '原料仓'}}}");
+            Assert.Equal(new object[] { null, "PPBOM001", "SO001" }, result.Column("FDEMANDBILLNO"));
         }
 
         [Fact]
@@ -100,6 +105,11 @@ ANALYZE T_BD_STOCK_L;")
 
             Assert.Equal(new object[] { "PPBOM001" }, result.Column("FDEMANDBILLNO"));
             Assert.Equal(new object[] { -30m }, result.Column("FBASEAVBQTY"));
+
+            // each stock row's reservations count from nothing
+            result = this.db.Run<InvReserveAnalyzeRpt>("{'CustomFilter': {'StockOrgId': '1,2', 'DemandType': 'PRD_PPBOM,SAL_SaleOrder', 'NeedTransOnly': true}}");
+            Assert.Equal(new object[] { "PPBOM001", "SO021", "SO023" }, result.Column("FDEMANDBILLNO"));
+            Assert.Equal(new object[] { -30m, -40m, -60m }, result.Column("FBASEAVBQTY"));
         }
 
         [Fact]

@@ -129,6 +129,9 @@ INSERT INTO T_MRP_RESERVELINKENTRY (FENTRYID, FID, FGENERATEID, FSUPPLYFORMID, F
             Assert.Equal("总厂", result.Title("FOrgId"));
             Assert.Equal("P05(李四)", result.Title("FPlannerID"));
             Assert.Equal(new DateTime(2026, 1, 10).ToShortDateString() + " 至 " + new DateTime(2026, 3, 1).ToShortDateString(), result.Title("FDateScope"));
+
+            result = this.db.Run<MRPCalSummaryRpt>("{'CustomFilter': {'ComputeId': 'C1', 'MulOrgId': [], 'MtrlCategory': ''}}");
+            Assert.Equal(new object[] { "M001", "M002", "M003" }, result.Column("FMATERIALNUMBER").Distinct());
         }
 
         [Fact]

@@ -844,7 +844,7 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn.SupplyDemand
             {
                 if (!dicMasterAux.TryGetValue(masterAux.Item1, out lstTempAux) || ListUtils.IsEmpty(lstTempAux))
                 {
-                    return;
+                    continue;
                 }
                 mstKey = string.Format("{0}_{1}", masterAux.Item1, masterAux.Item2);
                 var name = string.Empty;

@@ -181,6 +181,7 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 
             // 2.已经根据预留类型、需求单据内码排序
             decimal totalAvbQty = new decimal(0);
+            string inventoryId = null;
             var dtBatch = new DataTable();
             dtBatch.Columns.Add("FBASEAVBQTY", typeof(decimal));
             dtBatch.Columns.Add("FSECAVBQTY", typeof(decimal));
@@ -188,6 +189,13 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
             foreach (DataRow dr in dtable.Rows)
             {
                 DataRow row = dtBatch.NewRow();
+
+                // 每个库存行重新累计
+                if (Convert.ToString(dr["FINVENTORYID"]) != inventoryId)
+                {
+                    inventoryId = Convert.ToString(dr["FINVENTORYID"]);
+                    totalAvbQty = new decimal(0);
+                }
 
                 // 是即时库存一行
                 if (Convert.ToString(dr["FRESERVETYPE"]) == "9")
@@ -713,15 +721,15 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
             // 库存范围
             if (!ObjectUtils.IsNullOrEmpty(customfilter["BeginStockId"]))
             {
-                var stockNumber = Convert.ToString(((DynamicObject)customfilter["BeginStockId"])["ID"]);
-                sbSql.AppendLine(" AND INV.FSTOCKID>=@BEGINSTOCKNUMBER ");
+                var stockNumber = Convert.ToString(((DynamicObject)customfilter["BeginStockId"])["Number"]);
+                sbSql.AppendLine(" AND INV.FSTOCKID IN (SELECT FSTOCKID FROM T_BD_STOCK WHERE FNUMBER>=@BEGINSTOCKNUMBER) ");
                 sqlparams.Add(new SqlParam("@BEGINSTOCKNUMBER", KDDbType.String, stockNumber));
             }
 
             if (!ObjectUtils.IsNullOrEmpty(customfilter["EndStockId"]))
             {
-                var stockNumber = Convert.ToString(((DynamicObject)customfilter["EndStockId"])["ID"]);
-                sbSql.AppendLine(" AND INV.FSTOCKID<=@ENDSTOCKNUMBER ");
+                var stockNumber = Convert.ToString(((DynamicObject)customfilter["EndStockId"])["Number"]);
+                sbSql.AppendLine(" AND INV.FSTOCKID IN (SELECT FSTOCKID FROM T_BD_STOCK WHERE FNUMBER<=@ENDSTOCKNUMBER) ");
                 sqlparams.Add(new SqlParam("@ENDSTOCKNUMBER", KDDbType.String, stockNumber));
             }
 
@@ -843,7 +851,7 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
                 sbSql.AppendLine(" CASE WHEN (RL.FDEMANDFORMID = 'PRD_PPBOM' AND PPBOMC.FSTOCKID != 0) THEN PPBOM.FMTONO");
                 sbSql.AppendLine(" WHEN (RL.FDEMANDFORMID = 'SUB_PPBOM' AND SPBOMC.FSTOCKID != 0) THEN SPBOM.FMTONO");
                 sbSql.AppendLine(" WHEN (RL.FDEMANDFORMID = 'SAL_SaleOrder' AND SALE.FSOSTOCKID != 0) THEN SALE.FMTONO");
-                sbSql.AppendLine(" END AS FMTONO, ");
+                sbSql.AppendLine(" ELSE RLE.FMTONO END AS FMTONO, ");
             }
             else
             {

@@ -796,7 +796,7 @@ T1.FMTONO,T1.FAUXPROPNAME,
 SUM(T1.FGROSSREQUIREQTY),SUM(T1.FALLOWSTOCKQTY),SUM(T1.FOPENSTOCKQTY),SUM(T1.FAllocatedQty), SUM(T1.FPLANORDERQTY),SUM(T1.FROQTY),T1.FUSEORGID,'2' as FISGROUP");
             sbSql.AppendFormat(" FROM {0} T1 ", tmpDetailTbl).AppendLine();
             var lstSqlParam = new List<SqlParam>();
-            if (!ListUtils.IsEmpty(HasDemandMtrlIds))
+            if (HasDemandMtrlIds != null)
             {
                 var mtrlTableSql = StringUtils.GetSqlWithCardinality(HasDemandMtrlIds.Length, "@MaterialIds");
                 sbSql.AppendLine();
@@ -1055,7 +1055,7 @@ T1.FAUXPROPID AS FAUXPROPID,");
             }
             else
             {
-                HasDemandMtrlIds = new long[0];
+                HasDemandMtrlIds = null;
             }
         }
         /// <summary>
@@ -1453,10 +1453,10 @@ FBOMID=U2.FMASTERID
             }
             //物料属性
             string mtrlClsSql = ((object)dyFilter["MtrlCategory"]).ToString();
+            sbTables.AppendLine("INNER JOIN T_BD_MATERIALBASE TMB ON TMB.FMATERIALID=TM.FMATERIALID ");
             if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(mtrlClsSql))
             {
                 var strClssIds = mtrlClsSql.Split(',').Select(s => s.Replace("'", "''"));
-                sbTables.AppendLine("INNER JOIN T_BD_MATERIALBASE TMB ON TMB.FMATERIALID=TM.FMATERIALID ");
                 sbSql.AppendFormat(" AND TMB.FERPCLSID IN('{0}')", string.Join("','", strClssIds));
             }
             if (this.IsExpandLower)
