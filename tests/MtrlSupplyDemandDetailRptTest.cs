@@ -86,10 +86,10 @@ UPDATE T_PLN_MTRLDSDETAILDATA SET FMATERIALERPCLSID = '1' WHERE FMATERIALID = 10
         {
             var result = this.db.Run<MtrlSupplyDemandDetailRpt>(@"{'CustomFilter': {},
                 'CustomParams': {'ParentReportFilter': {'CustomFilter': {'ComputeId': 'C1', 'MrpBillNo': 'MRP001'}},
-                    'ParentReportCurrentRow': {'FMATERIALMASTERID': 100, 'FMATERIALNUMBER': 'M001', 'FMTONO': 'MTO01', 'FBOMID': 0, 'FAUXPROPGROUPID': 0}}}");
+                    'ParentReportCurrentRow': {'FMATERIALMASTERID': 100, 'FMATERIALNUMBER': 'M001', 'FMATERIALNAME': '螺栓', 'FMTONO': 'MTO01', 'FBOMID': 0, 'FAUXPROPGROUPID': 0}}}");
 
             Assert.Equal(new object[] { "SO001" }, result.Column("FDSBILLNO"));
-            Assert.Equal("M001(M001)--M001(M001)", result.Title("FMaterialScope"));
+            Assert.Equal("M001(螺栓)--M001(螺栓)", result.Title("FMaterialScope"));
             Assert.Equal("MRP001", result.Title("FMrpBillNo"));
         }
 

@@ -206,7 +206,7 @@ FROM {reservelink} TRE INNER JOIN {in_Ids} TT ON TT.FID=TRE.FID AND TRE.FGENERAT
                     if (!row.IsNullOrEmpty()
                         && row.TryGetValue("FMATERIALNUMBER", out mtrlNum))
                     {
-                        row.TryGetValue("FMATERIALNUMBER", out mtrlNum2);
+                        row.TryGetValue("FMATERIALNAME", out mtrlNum2);
                         string materialNumberRange = $"{mtrlNum}({mtrlNum2})--{mtrlNum}({mtrlNum2})";
                         title.AddTitle("FMaterialScope", materialNumberRange);
                     }

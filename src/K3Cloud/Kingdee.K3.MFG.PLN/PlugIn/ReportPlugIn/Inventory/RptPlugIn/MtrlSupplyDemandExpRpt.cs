@@ -487,6 +487,7 @@ WHEN MATCHED THEN UPDATE SET
             List<string> lstEntityField = new List<string>();
             if (this.SelectedFields.TryGetValue(DocName, out lstEntityField) == false)
             {
+                dr["FBillNOAndSeq"] = string.Format("{0}", RealBillNO);
                 return;
             }
 
