@@ -65,7 +65,7 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 			this.AnalyzeFilter(filter);
 			using (new SessionScope())
 			{
-				List<string> list = new List<string>
+				List<string> formIds = new List<string>
 				{
 					"PRD_PPBOM",
 					"SUB_PPBOM",
@@ -74,83 +74,83 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 				string templateTableName = DBUtils.CreateSessionTemplateTable(base.Context, "TM_PLN_MTRLSUBSUGRPT", this.GetCreateTempTableSql());
 				AppServiceContext.DbUtils.BuildTemplateTableIndexSql(base.Context, templateTableName, "FENTRYID", "IDX_TM_MTRLSUBSUGRPT_ENTRYID");
 				StringBuilder stringBuilder = new StringBuilder();
-				List<SqlParam> list2;
-				string text = this.GetTotalFilter(filter, out list2);
-				DynamicObject dynamicObject = filter.FilterParameter.CustomFilter;
-				this.SetZTMtrlNumber(dynamicObject);
-				string str = Convert.ToString(dynamicObject["ComputeId"]).Replace("'", "''");
-				if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(str))
+				List<SqlParam> sqlParams;
+				string totalFilter = this.GetTotalFilter(filter, out sqlParams);
+				DynamicObject customFilter = filter.FilterParameter.CustomFilter;
+				this.SetZTMtrlNumber(customFilter);
+				string computeId = Convert.ToString(customFilter["ComputeId"]).Replace("'", "''");
+				if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(computeId))
 				{
-					foreach (string current in list)
+					foreach (string formId in formIds)
 					{
-						StringBuilder stringBuilder2 = new StringBuilder();
-						string text2 = this.GetSelectedField(current);
-						string filterSql = this.GetFilterSql(filter, current, false);
-						string joinTableSql = this.GetJoinTableSql(current);
-						if (!string.IsNullOrWhiteSpace(text2))
+						StringBuilder selectSql = new StringBuilder();
+						string selectedField = this.GetSelectedField(formId);
+						string filterSql = this.GetFilterSql(filter, formId, false);
+						string joinTableSql = this.GetJoinTableSql(formId);
+						if (!string.IsNullOrWhiteSpace(selectedField))
 						{
-							stringBuilder2.AppendFormat("SELECT {0} FROM {1} WHERE 1=1 {2}", text2, joinTableSql, filterSql);
+							selectSql.AppendFormat("SELECT {0} FROM {1} WHERE 1=1 {2}", selectedField, joinTableSql, filterSql);
 							stringBuilder = new StringBuilder();
 							stringBuilder.AppendFormat("INSERT /*+append*/ INTO {0} ", templateTableName);
-							stringBuilder.AppendFormat("SELECT TY.FID,TY.FENTRYID,TY.fbillno, '{2}' as fbillname,TY.fmtrlname,TY.fmtrlnumber,TY.fmtrlspecial,TY.funitid,\r\n                                    TY.fAuxPropId,'' as fauxPropName,TY.fbomid,TY.fselqty,TY.fmtono,TY.fdemandqty,TY.fdemanddate,TY.fiskey,TY.FREPLACEGROUP,\r\n                                    TY.FREPLACEPRIORITY,TY.FMATERIALTYPE,TY.frootbillno,TY.fparentbillno FROM ({0}) TY WHERE 1=1 {1}", stringBuilder2.ToString(), text, current);
-							AppServiceContext.DbUtils.Execute(base.Context, stringBuilder.ToString(), list2);
+							stringBuilder.AppendFormat("SELECT TY.FID,TY.FENTRYID,TY.fbillno, '{2}' as fbillname,TY.fmtrlname,TY.fmtrlnumber,TY.fmtrlspecial,TY.funitid,\r\n                                    TY.fAuxPropId,'' as fauxPropName,TY.fbomid,TY.fselqty,TY.fmtono,TY.fdemandqty,TY.fdemanddate,TY.fiskey,TY.FREPLACEGROUP,\r\n                                    TY.FREPLACEPRIORITY,TY.FMATERIALTYPE,TY.frootbillno,TY.fparentbillno FROM ({0}) TY WHERE 1=1 {1}", selectSql.ToString(), totalFilter, formId);
+							AppServiceContext.DbUtils.Execute(base.Context, stringBuilder.ToString(), sqlParams);
 						}
 					}
 				}
 				else
 				{
-					StringBuilder stringBuilder3 = new StringBuilder();
-					stringBuilder3.AppendLine(" SELECT T1.FSRCBILLNO,T1.FSRCFORMID,T1.FID,T1.FENTRYID,T1.FORGID,CONCAT(T1.FBILLNO, CONCAT('/', LTRIM(T1.FBILLSEQ))) AS FBILLNO, T1.FFORMID as FBillName, ");
-					stringBuilder3.AppendLine(" MT.FNUMBER AS FMtrlNumber,MTL.FNAME AS FMtrlName,MTL.FSPECIFICATION AS FMtrlSpecial,UNIT.FNAME AS FUnitId, ");
-					stringBuilder3.AppendLine(" T1.FAUXPROPID,BOM.FNUMBER AS FBomId,T1.FSECQTY AS FSELQTY,T1.FMTONO,T1.FDEMANDQTY,T1.FDEMANDDATE,T1.FISKEY, ");
-					stringBuilder3.AppendLine(" T1.FREPLACEGROUP,T1.FREPLACEPRIORITY,T1.FMATERIALTYPE, ");
-					stringBuilder3.AppendLine(" CONCAT(T1.FSRCBILLNO, CASE ISNULL(T1.FSRCBILLSEQ,0) WHEN 0 THEN '' ELSE CONCAT('/', LTRIM(T1.FSRCBILLSEQ)) END) AS FROOTBILLNO, ");
-					stringBuilder3.AppendLine(" CONCAT(T1.FPARENTBILLNO, CASE ISNULL(T1.FPARENTBILLSEQ,0) WHEN 0 THEN '' ELSE CONCAT('/', LTRIM(T1.FPARENTBILLSEQ)) END) AS FPARENTBILLNO ");
-					stringBuilder3.AppendLine(" FROM T_PLN_MTRLSUBSUGRPT T1 ");
-					stringBuilder3.AppendLine(" INNER JOIN T_BD_MATERIAL MT ON MT.FMATERIALID=T1.FMATERIALID ");
-					stringBuilder3.AppendFormat(" LEFT JOIN T_BD_MATERIAL_L MTL ON MTL.FMATERIALID=T1.FMATERIALID AND MTL.FLOCALEID={0} ", base.Context.UserLocale.LCID).AppendLine();
-					stringBuilder3.AppendFormat(" LEFT JOIN T_BD_UNIT_L UNIT ON UNIT.FUNITID=T1.FUNITID AND UNIT.FLOCALEID={0} ", base.Context.UserLocale.LCID).AppendLine();
-					stringBuilder3.AppendLine(" LEFT JOIN T_ENG_BOM BOM ON BOM.FID=T1.FBOMID ");
+					StringBuilder computeRowsSql = new StringBuilder();
+					computeRowsSql.AppendLine(" SELECT T1.FSRCBILLNO,T1.FSRCFORMID,T1.FID,T1.FENTRYID,T1.FORGID,CONCAT(T1.FBILLNO, CONCAT('/', LTRIM(T1.FBILLSEQ))) AS FBILLNO, T1.FFORMID as FBillName, ");
+					computeRowsSql.AppendLine(" MT.FNUMBER AS FMtrlNumber,MTL.FNAME AS FMtrlName,MTL.FSPECIFICATION AS FMtrlSpecial,UNIT.FNAME AS FUnitId, ");
+					computeRowsSql.AppendLine(" T1.FAUXPROPID,BOM.FNUMBER AS FBomId,T1.FSECQTY AS FSELQTY,T1.FMTONO,T1.FDEMANDQTY,T1.FDEMANDDATE,T1.FISKEY, ");
+					computeRowsSql.AppendLine(" T1.FREPLACEGROUP,T1.FREPLACEPRIORITY,T1.FMATERIALTYPE, ");
+					computeRowsSql.AppendLine(" CONCAT(T1.FSRCBILLNO, CASE ISNULL(T1.FSRCBILLSEQ,0) WHEN 0 THEN '' ELSE CONCAT('/', LTRIM(T1.FSRCBILLSEQ)) END) AS FROOTBILLNO, ");
+					computeRowsSql.AppendLine(" CONCAT(T1.FPARENTBILLNO, CASE ISNULL(T1.FPARENTBILLSEQ,0) WHEN 0 THEN '' ELSE CONCAT('/', LTRIM(T1.FPARENTBILLSEQ)) END) AS FPARENTBILLNO ");
+					computeRowsSql.AppendLine(" FROM T_PLN_MTRLSUBSUGRPT T1 ");
+					computeRowsSql.AppendLine(" INNER JOIN T_BD_MATERIAL MT ON MT.FMATERIALID=T1.FMATERIALID ");
+					computeRowsSql.AppendFormat(" LEFT JOIN T_BD_MATERIAL_L MTL ON MTL.FMATERIALID=T1.FMATERIALID AND MTL.FLOCALEID={0} ", base.Context.UserLocale.LCID).AppendLine();
+					computeRowsSql.AppendFormat(" LEFT JOIN T_BD_UNIT_L UNIT ON UNIT.FUNITID=T1.FUNITID AND UNIT.FLOCALEID={0} ", base.Context.UserLocale.LCID).AppendLine();
+					computeRowsSql.AppendLine(" LEFT JOIN T_ENG_BOM BOM ON BOM.FID=T1.FBOMID ");
 					if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.BeginZMtrlNumber) || !ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.EndZMtrlNumber) || !ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.BeginTMtrlNumber) || !ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.EndTMtrlNumber))
 					{
-						stringBuilder3.AppendLine(" INNER JOIN ( ");
-						stringBuilder3.AppendLine("     SELECT DISTINCT TT1.FKEY ");
-						stringBuilder3.AppendLine("     FROM T_PLN_MTRLSUBSUGRPT TT1 ");
-						stringBuilder3.AppendLine("     INNER JOIN ( --关联主料子查询 ");
-						stringBuilder3.AppendLine("         SELECT DISTINCT G1.FID, G1.FREPLACEGROUP ");
-						stringBuilder3.AppendLine("         FROM T_PLN_MTRLSUBSUGRPT G1 ");
-						stringBuilder3.AppendLine("         INNER JOIN T_BD_MATERIAL TMZ ON TMZ.FMATERIALID=G1.FMATERIALID ");
-						stringBuilder3.AppendFormat("         WHERE G1.FCOMPUTEID='{0}' AND G1.FMATERIALTYPE='1' ", str);
+						computeRowsSql.AppendLine(" INNER JOIN ( ");
+						computeRowsSql.AppendLine("     SELECT DISTINCT TT1.FKEY ");
+						computeRowsSql.AppendLine("     FROM T_PLN_MTRLSUBSUGRPT TT1 ");
+						computeRowsSql.AppendLine("     INNER JOIN ( --关联主料子查询 ");
+						computeRowsSql.AppendLine("         SELECT DISTINCT G1.FID, G1.FREPLACEGROUP ");
+						computeRowsSql.AppendLine("         FROM T_PLN_MTRLSUBSUGRPT G1 ");
+						computeRowsSql.AppendLine("         INNER JOIN T_BD_MATERIAL TMZ ON TMZ.FMATERIALID=G1.FMATERIALID ");
+						computeRowsSql.AppendFormat("         WHERE G1.FCOMPUTEID='{0}' AND G1.FMATERIALTYPE='1' ", computeId);
 						if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.BeginZMtrlNumber))
 						{
-							stringBuilder3.AppendFormat(" AND TMZ.FNUMBER>='{0}' ", this.BeginZMtrlNumber.Replace("'", "''"));
+							computeRowsSql.AppendFormat(" AND TMZ.FNUMBER>='{0}' ", this.BeginZMtrlNumber.Replace("'", "''"));
 						}
 						if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.EndZMtrlNumber))
 						{
-							stringBuilder3.AppendFormat(" AND TMZ.FNUMBER<='{0}' ", this.EndZMtrlNumber.Replace("'", "''"));
+							computeRowsSql.AppendFormat(" AND TMZ.FNUMBER<='{0}' ", this.EndZMtrlNumber.Replace("'", "''"));
 						}
-						stringBuilder3.AppendLine("     ) TZL ON TZL.FID=TT1.FID AND TZL.FREPLACEGROUP=TT1.FREPLACEGROUP ");
-						stringBuilder3.AppendLine("     INNER JOIN ( --关联替料子查询 ");
-						stringBuilder3.AppendLine("         SELECT DISTINCT G1.FID, G1.FREPLACEGROUP ");
-						stringBuilder3.AppendLine("         FROM T_PLN_MTRLSUBSUGRPT G1 ");
-						stringBuilder3.AppendLine("         INNER JOIN T_BD_MATERIAL TMT ON TMT.FMATERIALID=G1.FMATERIALID ");
-						stringBuilder3.AppendFormat("         WHERE G1.FCOMPUTEID='{0}' AND G1.FMATERIALTYPE='3' ", str);
+						computeRowsSql.AppendLine("     ) TZL ON TZL.FID=TT1.FID AND TZL.FREPLACEGROUP=TT1.FREPLACEGROUP ");
+						computeRowsSql.AppendLine("     INNER JOIN ( --关联替料子查询 ");
+						computeRowsSql.AppendLine("         SELECT DISTINCT G1.FID, G1.FREPLACEGROUP ");
+						computeRowsSql.AppendLine("         FROM T_PLN_MTRLSUBSUGRPT G1 ");
+						computeRowsSql.AppendLine("         INNER JOIN T_BD_MATERIAL TMT ON TMT.FMATERIALID=G1.FMATERIALID ");
+						computeRowsSql.AppendFormat("         WHERE G1.FCOMPUTEID='{0}' AND G1.FMATERIALTYPE='3' ", computeId);
 						if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.BeginTMtrlNumber))
 						{
-							stringBuilder3.AppendFormat(" AND TMT.FNUMBER>='{0}' ", this.BeginTMtrlNumber.Replace("'", "''"));
+							computeRowsSql.AppendFormat(" AND TMT.FNUMBER>='{0}' ", this.BeginTMtrlNumber.Replace("'", "''"));
 						}
 						if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.EndTMtrlNumber))
 						{
-							stringBuilder3.AppendFormat(" AND TMT.FNUMBER<='{0}' ", this.EndTMtrlNumber.Replace("'", "''"));
+							computeRowsSql.AppendFormat(" AND TMT.FNUMBER<='{0}' ", this.EndTMtrlNumber.Replace("'", "''"));
 						}
-						stringBuilder3.AppendLine("     ) TTL ON TTL.FID=TZL.FID AND TTL.FREPLACEGROUP=TZL.FREPLACEGROUP ");
-						stringBuilder3.AppendLine(" ) TZT ON TZT.FKEY=T1.FKEY ");
+						computeRowsSql.AppendLine("     ) TTL ON TTL.FID=TZL.FID AND TTL.FREPLACEGROUP=TZL.FREPLACEGROUP ");
+						computeRowsSql.AppendLine(" ) TZT ON TZT.FKEY=T1.FKEY ");
 					}
-					stringBuilder3.AppendFormat(" WHERE T1.FCOMPUTEID='{0}' ", str).AppendLine();
+					computeRowsSql.AppendFormat(" WHERE T1.FCOMPUTEID='{0}' ", computeId).AppendLine();
 					stringBuilder = new StringBuilder();
 					stringBuilder.AppendFormat("INSERT /*+append*/ INTO {0} ", templateTableName);
-					stringBuilder.AppendFormat("SELECT TY.FID,TY.FENTRYID,TY.fbillno,TY.fbillname,TY.fmtrlname,TY.fmtrlnumber,TY.fmtrlspecial,TY.funitid,\r\n                                    TY.fAuxPropId,'' as fauxPropName,TY.fbomid,TY.FSELQTY,TY.fmtono,TY.fdemandqty,TY.fdemanddate,TY.fiskey,TY.FREPLACEGROUP,\r\n                                    TY.FREPLACEPRIORITY,TY.FMATERIALTYPE,TY.frootbillno,TY.fparentbillno FROM ({0}) TY WHERE 1=1 {1}", stringBuilder3.ToString(), text);
-					AppServiceContext.DbUtils.Execute(base.Context, stringBuilder.ToString(), list2);
+					stringBuilder.AppendFormat("SELECT TY.FID,TY.FENTRYID,TY.fbillno,TY.fbillname,TY.fmtrlname,TY.fmtrlnumber,TY.fmtrlspecial,TY.funitid,\r\n                                    TY.fAuxPropId,'' as fauxPropName,TY.fbomid,TY.FSELQTY,TY.fmtono,TY.fdemandqty,TY.fdemanddate,TY.fiskey,TY.FREPLACEGROUP,\r\n                                    TY.FREPLACEPRIORITY,TY.FMATERIALTYPE,TY.frootbillno,TY.fparentbillno FROM ({0}) TY WHERE 1=1 {1}", computeRowsSql.ToString(), totalFilter);
+					AppServiceContext.DbUtils.Execute(base.Context, stringBuilder.ToString(), sqlParams);
 				}
 				this.KSQL_SEQ = string.Format(this.KSQL_SEQ, this.GetOrderBy());
 				if (base.Context.DatabaseType == DatabaseType.MS_SQL_Server)
@@ -189,25 +189,25 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 
 		private void SetZTMtrlNumber(DynamicObject dyFilter)
 		{
-			DynamicObject dynamicObject = dyFilter["MtrlNumber"] as DynamicObject;
-			if (!ObjectUtils.IsNullOrEmpty(dynamicObject))
+			DynamicObject beginMtrl = dyFilter["MtrlNumber"] as DynamicObject;
+			if (!ObjectUtils.IsNullOrEmpty(beginMtrl))
 			{
-				this.BeginZMtrlNumber = dynamicObject.GetDynamicValue<string>("Number", null);
+				this.BeginZMtrlNumber = beginMtrl.GetDynamicValue<string>("Number", null);
 			}
-			DynamicObject dynamicObject2 = dyFilter["EndMtrlNumber"] as DynamicObject;
-			if (!ObjectUtils.IsNullOrEmpty(dynamicObject2))
+			DynamicObject endMtrl = dyFilter["EndMtrlNumber"] as DynamicObject;
+			if (!ObjectUtils.IsNullOrEmpty(endMtrl))
 			{
-				this.EndZMtrlNumber = dynamicObject2.GetDynamicValue<string>("Number", null);
+				this.EndZMtrlNumber = endMtrl.GetDynamicValue<string>("Number", null);
 			}
-			DynamicObject dynamicObject3 = dyFilter["SubMtrlNumber"] as DynamicObject;
-			if (!ObjectUtils.IsNullOrEmpty(dynamicObject3))
+			DynamicObject beginSubMtrl = dyFilter["SubMtrlNumber"] as DynamicObject;
+			if (!ObjectUtils.IsNullOrEmpty(beginSubMtrl))
 			{
-				this.BeginTMtrlNumber = dynamicObject3.GetDynamicValue<string>("Number", null);
+				this.BeginTMtrlNumber = beginSubMtrl.GetDynamicValue<string>("Number", null);
 			}
-			DynamicObject dynamicObject4 = dyFilter["EndSubMtrl"] as DynamicObject;
-			if (!ObjectUtils.IsNullOrEmpty(dynamicObject4))
+			DynamicObject endSubMtrl = dyFilter["EndSubMtrl"] as DynamicObject;
+			if (!ObjectUtils.IsNullOrEmpty(endSubMtrl))
 			{
-				this.EndTMtrlNumber = dynamicObject4.GetDynamicValue<string>("Number", null);
+				this.EndTMtrlNumber = endSubMtrl.GetDynamicValue<string>("Number", null);
 			}
 		}
 
@@ -287,9 +287,9 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 			StringBuilder stringBuilder = new StringBuilder();
 			DynamicObject filterCustomDynamicObject = filter.FilterParameter.CustomFilter;
 			string mtrlFilter = this.GetMtrlFilter(filterCustomDynamicObject, "MtrlNumber", false);
-			string mtrlFilter2 = this.GetMtrlFilter(filterCustomDynamicObject, "EndMtrlNumber", true);
-			string mtrlFilter3 = this.GetMtrlFilter(filterCustomDynamicObject, "SubMtrlNumber", false);
-			string mtrlFilter4 = this.GetMtrlFilter(filterCustomDynamicObject, "EndSubMtrl", true);
+			string mtrlEndFilter = this.GetMtrlFilter(filterCustomDynamicObject, "EndMtrlNumber", true);
+			string subMtrlFilter = this.GetMtrlFilter(filterCustomDynamicObject, "SubMtrlNumber", false);
+			string subMtrlEndFilter = this.GetMtrlFilter(filterCustomDynamicObject, "EndSubMtrl", true);
 			switch (formId)
 			{
 			case "PRD_PPBOM":
@@ -298,10 +298,10 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 				stringBuilder.AppendLine("WHERE F0.FMATERIALTYPE='3' AND G0.FID = F0.FID AND F0.FREPLACEGROUP = G0.FREPLACEGROUP)");
 				stringBuilder.AppendLine("AND EXISTS(SELECT TOP 1 1 FROM T_PRD_PPBOMENTRY F0 INNER JOIN T_PRD_PPBOMENTRY_C F1 ON F0.FENTRYID = F1.FENTRYID");
 				stringBuilder.AppendLine("INNER JOIN T_BD_MATERIAL TM ON F0.FMATERIALID = TM.FMATERIALID ");
-				stringBuilder.AppendFormat("WHERE G0.FID = F0.FID AND F0.FREPLACEGROUP = G0.FREPLACEGROUP AND F0.FMATERIALTYPE='1' {0} {1} ) ", mtrlFilter, mtrlFilter2);
+				stringBuilder.AppendFormat("WHERE G0.FID = F0.FID AND F0.FREPLACEGROUP = G0.FREPLACEGROUP AND F0.FMATERIALTYPE='1' {0} {1} ) ", mtrlFilter, mtrlEndFilter);
 				stringBuilder.AppendLine("AND EXISTS(SELECT TOP 1 1 FROM T_PRD_PPBOMENTRY F0 INNER JOIN T_PRD_PPBOMENTRY_C F1 ON F0.FENTRYID = F1.FENTRYID");
 				stringBuilder.AppendLine("INNER JOIN T_BD_MATERIAL TM ON F0.FMATERIALID = TM.FMATERIALID ");
-				stringBuilder.AppendFormat("WHERE G0.FID = F0.FID AND F0.FREPLACEGROUP = G0.FREPLACEGROUP AND F0.FMATERIALTYPE='3' {0} {1} ) ", mtrlFilter3, mtrlFilter4);
+				stringBuilder.AppendFormat("WHERE G0.FID = F0.FID AND F0.FREPLACEGROUP = G0.FREPLACEGROUP AND F0.FMATERIALTYPE='3' {0} {1} ) ", subMtrlFilter, subMtrlEndFilter);
 				stringBuilder.AppendLine("AND T1.FENTRYID = G0.FENTRYID)");
 				if (!haveComputeId)
 				{
@@ -314,10 +314,10 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 				stringBuilder.AppendLine("WHERE F0.FMATERIALTYPE='3' AND G0.FID = F0.FID AND F0.FREPLACEGROUP = G0.FREPLACEGROUP)");
 				stringBuilder.AppendLine("AND EXISTS(SELECT TOP 1 1 FROM T_SUB_PPBOMENTRY F0 INNER JOIN T_SUB_PPBOMENTRY_C F1 ON F0.FENTRYID = F1.FENTRYID");
 				stringBuilder.AppendLine("INNER JOIN T_BD_MATERIAL TM ON F0.FMATERIALID = TM.FMATERIALID ");
-				stringBuilder.AppendFormat("WHERE G0.FID = F0.FID AND F0.FREPLACEGROUP = G0.FREPLACEGROUP AND F0.FMATERIALTYPE='1' {0} {1} ) ", mtrlFilter, mtrlFilter2);
+				stringBuilder.AppendFormat("WHERE G0.FID = F0.FID AND F0.FREPLACEGROUP = G0.FREPLACEGROUP AND F0.FMATERIALTYPE='1' {0} {1} ) ", mtrlFilter, mtrlEndFilter);
 				stringBuilder.AppendLine("AND EXISTS(SELECT TOP 1 1 FROM T_SUB_PPBOMENTRY F0 INNER JOIN T_SUB_PPBOMENTRY_C F1 ON F0.FENTRYID = F1.FENTRYID");
 				stringBuilder.AppendLine("INNER JOIN T_BD_MATERIAL TM ON F0.FMATERIALID = TM.FMATERIALID ");
-				stringBuilder.AppendFormat("WHERE G0.FID = F0.FID AND F0.FREPLACEGROUP = G0.FREPLACEGROUP AND F0.FMATERIALTYPE='3' {0} {1} ) ", mtrlFilter3, mtrlFilter4);
+				stringBuilder.AppendFormat("WHERE G0.FID = F0.FID AND F0.FREPLACEGROUP = G0.FREPLACEGROUP AND F0.FMATERIALTYPE='3' {0} {1} ) ", subMtrlFilter, subMtrlEndFilter);
 				stringBuilder.AppendLine("AND T1.FENTRYID = G0.FENTRYID)");
 				if (!haveComputeId)
 				{
@@ -330,10 +330,10 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 				stringBuilder.AppendLine("WHERE F0.FMATERIALTYPE='3' AND G0.FID = F0.FID AND F1.FREPLACEGROUP = G1.FREPLACEGROUP)");
 				stringBuilder.AppendLine("AND EXISTS(SELECT TOP 1 1 FROM T_PLN_PLBOMENTRY F0 INNER JOIN T_PLN_PLBOMENTRY_C F1 ON F0.FENTRYID = F1.FENTRYID");
 				stringBuilder.AppendLine("INNER JOIN T_BD_MATERIAL TM ON F0.FMATERIALID = TM.FMATERIALID ");
-				stringBuilder.AppendFormat("WHERE G0.FID = F0.FID AND F1.FREPLACEGROUP = G1.FREPLACEGROUP AND F0.FMATERIALTYPE='1' {0} {1} ) ", mtrlFilter, mtrlFilter2);
+				stringBuilder.AppendFormat("WHERE G0.FID = F0.FID AND F1.FREPLACEGROUP = G1.FREPLACEGROUP AND F0.FMATERIALTYPE='1' {0} {1} ) ", mtrlFilter, mtrlEndFilter);
 				stringBuilder.AppendLine("AND EXISTS(SELECT TOP 1 1 FROM T_PLN_PLBOMENTRY F0 INNER JOIN T_PLN_PLBOMENTRY_C F1 ON F0.FENTRYID = F1.FENTRYID");
 				stringBuilder.AppendLine("INNER JOIN T_BD_MATERIAL TM ON F0.FMATERIALID = TM.FMATERIALID ");
-				stringBuilder.AppendFormat("WHERE G0.FID = F0.FID AND F1.FREPLACEGROUP = G1.FREPLACEGROUP AND F0.FMATERIALTYPE='3' {0} {1} ) ", mtrlFilter3, mtrlFilter4);
+				stringBuilder.AppendFormat("WHERE G0.FID = F0.FID AND F1.FREPLACEGROUP = G1.FREPLACEGROUP AND F0.FMATERIALTYPE='3' {0} {1} ) ", subMtrlFilter, subMtrlEndFilter);
 				stringBuilder.AppendLine("AND T1.FENTRYID = G0.FENTRYID)");
 				if (!haveComputeId)
 				{
@@ -413,10 +413,10 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 			}
 			for (int i = 0; i < dataTable.Rows.Count; i++)
 			{
-				long num = Convert.ToInt64(dataTable.Rows[i]["FAuxPropId"]);
-				if (num > 0L)
+				long auxPropId = Convert.ToInt64(dataTable.Rows[i]["FAuxPropId"]);
+				if (auxPropId > 0L)
 				{
-					string auxName = AppServiceContext.AuxService.GetAuxName(base.Context, num, null);
+					string auxName = AppServiceContext.AuxService.GetAuxName(base.Context, auxPropId, null);
 					dataTable.Rows[i]["FAuxPropName"] = auxName;
 				}
 			}
@@ -436,92 +436,87 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 
 		private string BuildHeadForeBill(DynamicObject dyFilter)
 		{
-			object obj = dyFilter["ForeBill"];
-			object obj2 = dyFilter["EndForeDate"];
-			if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj) && ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj2))
+			object begin = dyFilter["ForeBill"];
+			object end = dyFilter["EndForeDate"];
+			if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(begin) && ObjectUtils.IsNullOrEmptyOrWhiteSpace(end))
 			{
 				return ResManager.LoadKDString("全部", "015096000002988", SubSystemType.MFG, new object[0]);
 			}
-			return string.Format("{0}--{1}", obj, obj2);
+			return string.Format("{0}--{1}", begin, end);
 		}
 
 		private string BuildHeadSaleBill(DynamicObject dyFilter)
 		{
-			object obj = dyFilter["SaleBillNo"];
-			object obj2 = dyFilter["EndSaleBillNo"];
-			if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj) && ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj2))
+			object begin = dyFilter["SaleBillNo"];
+			object end = dyFilter["EndSaleBillNo"];
+			if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(begin) && ObjectUtils.IsNullOrEmptyOrWhiteSpace(end))
 			{
 				return ResManager.LoadKDString("全部", "015096000002988", SubSystemType.MFG, new object[0]);
 			}
-			return string.Format("{0}--{1}", obj, obj2);
+			return string.Format("{0}--{1}", begin, end);
 		}
 
 		private string BuildDate(DynamicObject dyFilter)
 		{
-			object obj = dyFilter["StartDate"];
-			object obj2 = dyFilter["EndDate"];
-			DateTime dateTime = (obj == null) ? DateTime.MinValue : ((DateTime)obj);
-			DateTime dateTime2 = (obj2 == null) ? DateTime.MaxValue : ((DateTime)obj2);
-			return string.Format("{0}--{1}", dateTime.ToString("yyyy/MM/dd"), dateTime2.ToString("yyyy/MM/dd"));
+			object startValue = dyFilter["StartDate"];
+			object endValue = dyFilter["EndDate"];
+			DateTime startDate = (startValue == null) ? DateTime.MinValue : ((DateTime)startValue);
+			DateTime endDate = (endValue == null) ? DateTime.MaxValue : ((DateTime)endValue);
+			return string.Format("{0}--{1}", startDate.ToString("yyyy/MM/dd"), endDate.ToString("yyyy/MM/dd"));
 		}
 
 		private string BuildMtrlScope(DynamicObject dyFilter, bool isSub)
 		{
-			string key = isSub ? "SubMtrlNumber" : "MtrlNumber";
-			string key2 = isSub ? "EndSubMtrl" : "EndMtrlNumber";
-			object obj = dyFilter[key];
-			object obj2 = dyFilter[key2];
-			if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj) && ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj2))
+			string beginKey = isSub ? "SubMtrlNumber" : "MtrlNumber";
+			string endKey = isSub ? "EndSubMtrl" : "EndMtrlNumber";
+			object begin = dyFilter[beginKey];
+			object end = dyFilter[endKey];
+			if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(begin) && ObjectUtils.IsNullOrEmptyOrWhiteSpace(end))
 			{
 				return ResManager.LoadKDString("全部", "015096000002988", SubSystemType.MFG, new object[0]);
 			}
-			string text = ObjectUtils.IsNullOrEmpty(obj) ? string.Empty : ((DynamicObject)obj)["Number"].ToString();
-			string arg = ObjectUtils.IsNullOrEmpty(obj2) ? string.Empty : ((DynamicObject)obj2)["Number"].ToString();
-			return string.Format("{0}--{1}", text, arg);
+			string beginNumber = ObjectUtils.IsNullOrEmpty(begin) ? string.Empty : ((DynamicObject)begin)["Number"].ToString();
+			string endNumber = ObjectUtils.IsNullOrEmpty(end) ? string.Empty : ((DynamicObject)end)["Number"].ToString();
+			return string.Format("{0}--{1}", beginNumber, endNumber);
 		}
 
 		private string BuildHeadMrpBillNo(DynamicObject dyFilter)
 		{
-			object obj = dyFilter["MrpBillNo"];
-			return Convert.ToString(obj);
+			return Convert.ToString(dyFilter["MrpBillNo"]);
 		}
 
 		private string GetTotalFilter(IRptParams filter, out List<SqlParam> sqlParams)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			DynamicObject dynamicObject = filter.FilterParameter.CustomFilter;
-			DynamicObjectCollection searchOrgDynamicCollection = (DynamicObjectCollection)dynamicObject["SearchOrg"];
-			IEnumerable<long> enumerable = new List<long>();
+			DynamicObject customFilter = filter.FilterParameter.CustomFilter;
+			DynamicObjectCollection searchOrgDynamicCollection = (DynamicObjectCollection)customFilter["SearchOrg"];
+			IEnumerable<long> orgIds = new List<long>();
 			if (ListUtils.IsEmpty<DynamicObject>(searchOrgDynamicCollection))
 			{
-				IPermissionService permissionService = AppServiceContext.PermissionService;
-				Context context = base.Context;
-				BusinessObject businessObject = new BusinessObject();
-				businessObject.Id = "PLN_MtrlSubSuggestionRpt";
-				enumerable = permissionService.GetPermissionOrg(context, businessObject, "6e44119a58cb4a8e86f6c385e14a17ad");
+				orgIds = AppServiceContext.PermissionService.GetPermissionOrg(base.Context, new BusinessObject { Id = "PLN_MtrlSubSuggestionRpt" }, "6e44119a58cb4a8e86f6c385e14a17ad");
 			}
 			else
 			{
-				enumerable = from o in searchOrgDynamicCollection
+				orgIds = from o in searchOrgDynamicCollection
 				select Convert.ToInt64(o["SearchOrg_Id"]);
 			}
-			if (!ListUtils.IsEmpty<long>(enumerable))
+			if (!ListUtils.IsEmpty<long>(orgIds))
 			{
-				stringBuilder.AppendFormat(" AND TY.FORGID IN ({0})", string.Join<long>(",", enumerable));
+				stringBuilder.AppendFormat(" AND TY.FORGID IN ({0})", string.Join<long>(",", orgIds));
 			}
 			else
 			{
 				stringBuilder.AppendFormat(" AND 1=0 ", new object[0]);
 			}
-			object obj = dynamicObject["StartDate"];
-			object obj2 = dynamicObject["EndDate"];
-			DateTime dateTime = (obj == null) ? DateTime.MinValue : ((DateTime)obj);
-			DateTime dateTime2 = (obj2 == null) ? DateTime.MaxValue : ((DateTime)obj2);
+			object startValue = customFilter["StartDate"];
+			object endValue = customFilter["EndDate"];
+			DateTime startDate = (startValue == null) ? DateTime.MinValue : ((DateTime)startValue);
+			DateTime endDate = (endValue == null) ? DateTime.MaxValue : ((DateTime)endValue);
 			sqlParams = new List<SqlParam>();
-			sqlParams.Add(new SqlParam("@startDate", DbType.DateTime, dateTime));
-			sqlParams.Add(new SqlParam("@endDate", DbType.DateTime, dateTime2));
+			sqlParams.Add(new SqlParam("@startDate", DbType.DateTime, startDate));
+			sqlParams.Add(new SqlParam("@endDate", DbType.DateTime, endDate));
 			stringBuilder.AppendLine(" AND TY.fdemanddate >= @startDate AND TY.fdemanddate <= @endDate");
-			string billFilter = this.GetBillFilter(dynamicObject);
+			string billFilter = this.GetBillFilter(customFilter);
 			if (!string.IsNullOrWhiteSpace(billFilter))
 			{
 				stringBuilder.AppendFormat(" AND ({0})", billFilter);
@@ -531,73 +526,73 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 
 		private string GetMtrlFilter(DynamicObject dyFilter, string Key, bool isUp)
 		{
-			object obj = dyFilter[Key];
-			if (ObjectUtils.IsNullOrEmpty(obj))
+			object mtrl = dyFilter[Key];
+			if (ObjectUtils.IsNullOrEmpty(mtrl))
 			{
 				return string.Empty;
 			}
-			return string.Format(" AND TM.FNumber {0} '{1}'", isUp ? "<=" : ">=", Convert.ToString((obj as DynamicObject)["Number"]).Replace("'", "''"));
+			return string.Format(" AND TM.FNumber {0} '{1}'", isUp ? "<=" : ">=", Convert.ToString((mtrl as DynamicObject)["Number"]).Replace("'", "''"));
 		}
 
 		private string GetBillFilter(DynamicObject filterObject)
 		{
-			List<string> list = new List<string>();
-			object obj = filterObject["ForeBill"];
-			object obj2 = filterObject["EndForeDate"];
-			StringBuilder stringBuilder = new StringBuilder();
-			if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj) || !ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj2))
+			List<string> billFilters = new List<string>();
+			object foreBillBegin = filterObject["ForeBill"];
+			object foreBillEnd = filterObject["EndForeDate"];
+			StringBuilder foreBillSql = new StringBuilder();
+			if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(foreBillBegin) || !ObjectUtils.IsNullOrEmptyOrWhiteSpace(foreBillEnd))
 			{
-				stringBuilder.AppendFormat("(TY.FSRCFORMID = '{0}'", "PLN_FORECAST");
-				if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj))
+				foreBillSql.AppendFormat("(TY.FSRCFORMID = '{0}'", "PLN_FORECAST");
+				if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(foreBillBegin))
 				{
-					stringBuilder.AppendFormat(" AND TY.FSRCBILLNO >= '{0}'", obj.ToString().Replace("'", "''"));
+					foreBillSql.AppendFormat(" AND TY.FSRCBILLNO >= '{0}'", foreBillBegin.ToString().Replace("'", "''"));
 				}
-				if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj2))
+				if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(foreBillEnd))
 				{
-					stringBuilder.AppendFormat(" AND TY.FSRCBILLNO <= '{0}'", obj2.ToString().Replace("'", "''"));
+					foreBillSql.AppendFormat(" AND TY.FSRCBILLNO <= '{0}'", foreBillEnd.ToString().Replace("'", "''"));
 				}
-				stringBuilder.AppendFormat(")", new object[0]);
+				foreBillSql.AppendFormat(")", new object[0]);
 			}
-			if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(stringBuilder))
+			if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(foreBillSql))
 			{
-				list.Add(stringBuilder.ToString());
+				billFilters.Add(foreBillSql.ToString());
 			}
-			object obj3 = filterObject["SaleBillNo"];
-			object obj4 = filterObject["EndSaleBillNo"];
-			StringBuilder stringBuilder2 = new StringBuilder();
-			if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj3) || !ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj4))
+			object saleBillBegin = filterObject["SaleBillNo"];
+			object saleBillEnd = filterObject["EndSaleBillNo"];
+			StringBuilder saleBillSql = new StringBuilder();
+			if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(saleBillBegin) || !ObjectUtils.IsNullOrEmptyOrWhiteSpace(saleBillEnd))
 			{
-				stringBuilder2.AppendFormat("(TY.FSRCFORMID = '{0}'", "SAL_SaleOrder");
-				if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj3))
+				saleBillSql.AppendFormat("(TY.FSRCFORMID = '{0}'", "SAL_SaleOrder");
+				if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(saleBillBegin))
 				{
-					stringBuilder2.AppendFormat(" AND TY.FSRCBILLNO >= '{0}'", obj3.ToString().Replace("'", "''"));
+					saleBillSql.AppendFormat(" AND TY.FSRCBILLNO >= '{0}'", saleBillBegin.ToString().Replace("'", "''"));
 				}
-				if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj4))
+				if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(saleBillEnd))
 				{
-					stringBuilder2.AppendFormat(" AND TY.FSRCBILLNO <= '{0}'", obj4.ToString().Replace("'", "''"));
+					saleBillSql.AppendFormat(" AND TY.FSRCBILLNO <= '{0}'", saleBillEnd.ToString().Replace("'", "''"));
 				}
-				stringBuilder2.Append(")");
+				saleBillSql.Append(")");
 			}
-			if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(stringBuilder2))
+			if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(saleBillSql))
 			{
-				list.Add(stringBuilder2.ToString());
+				billFilters.Add(saleBillSql.ToString());
 			}
-			return string.Join(" OR ", list);
+			return string.Join(" OR ", billFilters);
 		}
 
 		private void AnalyzeFilter(IRptParams filter)
 		{
-			Dictionary<string, object> dictionary = filter.CustomParams["OpenParameter"] as Dictionary<string, object>;
-			if (!ListUtils.IsEmpty<KeyValuePair<string, object>>(dictionary))
+			Dictionary<string, object> openParameter = filter.CustomParams["OpenParameter"] as Dictionary<string, object>;
+			if (!ListUtils.IsEmpty<KeyValuePair<string, object>>(openParameter))
 			{
-				DynamicObject dynamicObject = filter.FilterParameter.CustomFilter;
-				if (dictionary.Keys.Contains("ComputeId"))
+				DynamicObject customFilter = filter.FilterParameter.CustomFilter;
+				if (openParameter.Keys.Contains("ComputeId"))
 				{
-					dynamicObject["ComputeId"] = Convert.ToString(dictionary["ComputeId"]);
+					customFilter["ComputeId"] = Convert.ToString(openParameter["ComputeId"]);
 				}
-				if (dictionary.Keys.Contains("ComputerNo"))
+				if (openParameter.Keys.Contains("ComputerNo"))
 				{
-					dynamicObject["MrpBillNo"] = Convert.ToString(dictionary["ComputerNo"]);
+					customFilter["MrpBillNo"] = Convert.ToString(openParameter["ComputerNo"]);
 				}
 			}
 			if (filter.CustomParams != null && filter.CustomParams.Count > 0 && filter.CustomParams.ContainsKey("ParentFormId") && object.Equals("PLN_MtrlSupplyDemandRpt", filter.CustomParams["ParentFormId"]) && filter.CustomParams.ContainsKey("ParentReportCurrentRow"))
@@ -610,25 +605,25 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
 				{
 					this.dicParentReportCurrentRow = filter.GetParentReportCurrentRow();
 				}
-				DynamicObject dynamicObject2 = filter.FilterParameter.CustomFilter;
-				dynamicObject2["ComputeId"] = this.dyParentReportFilter.GetDynamicObjectItemValue("ComputeId", string.Empty);
-				dynamicObject2["MrpBillNo"] = this.dyParentReportFilter.GetDynamicObjectItemValue("MrpBillNo", string.Empty);
+				DynamicObject customFilter = filter.FilterParameter.CustomFilter;
+				customFilter["ComputeId"] = this.dyParentReportFilter.GetDynamicObjectItemValue("ComputeId", string.Empty);
+				customFilter["MrpBillNo"] = this.dyParentReportFilter.GetDynamicObjectItemValue("MrpBillNo", string.Empty);
 				if (this.dicParentReportCurrentRow == null)
 				{
 					return;
 				}
-				long num = Convert.ToInt64(this.dicParentReportCurrentRow["FMATERIALMASTERID"]);
-				DynamicObjectType dynamicObjectType = (AppServiceContext.MetadataService.Load(base.Context, "BD_MATERIAL", true) as FormMetadata).BusinessInfo.GetDynamicObjectType();
-				string sql = string.Format("SELECT TOP 1 FMATERIALID FROM T_BD_MATERIAL WHERE FMASTERID = {0} ORDER BY FNUMBER", num);
-				string sql2 = string.Format("SELECT TOP 1 FMATERIALID FROM T_BD_MATERIAL WHERE FMASTERID = {0} ORDER BY FNUMBER DESC", num);
-				long num2 = DBUtils.ExecuteScalar<long>(base.Context, sql, 0L, new SqlParam[0]);
-				long num3 = DBUtils.ExecuteScalar<long>(base.Context, sql2, 0L, new SqlParam[0]);
-				DynamicObject dynamicObject3 = AppServiceContext.ViewService.LoadSingle(base.Context, num2, dynamicObjectType);
-				DynamicObject dynamicObject4 = AppServiceContext.ViewService.LoadSingle(base.Context, num3, dynamicObjectType);
-				dynamicObject2["MtrlNumber"] = dynamicObject3;
-				dynamicObject2["MtrlNumber_Id"] = dynamicObject3.GetDynamicObjectItemValue("Id", 0L);
-				dynamicObject2["EndMtrlNumber"] = dynamicObject4;
-				dynamicObject2["EndMtrlNumber_Id"] = dynamicObject4.GetDynamicObjectItemValue("Id", 0L);
+				long materialMasterId = Convert.ToInt64(this.dicParentReportCurrentRow["FMATERIALMASTERID"]);
+				DynamicObjectType materialType = (AppServiceContext.MetadataService.Load(base.Context, "BD_MATERIAL", true) as FormMetadata).BusinessInfo.GetDynamicObjectType();
+				string firstMaterialSql = string.Format("SELECT TOP 1 FMATERIALID FROM T_BD_MATERIAL WHERE FMASTERID = {0} ORDER BY FNUMBER", materialMasterId);
+				string lastMaterialSql = string.Format("SELECT TOP 1 FMATERIALID FROM T_BD_MATERIAL WHERE FMASTERID = {0} ORDER BY FNUMBER DESC", materialMasterId);
+				long firstMaterialId = DBUtils.ExecuteScalar<long>(base.Context, firstMaterialSql, 0L, new SqlParam[0]);
+				long lastMaterialId = DBUtils.ExecuteScalar<long>(base.Context, lastMaterialSql, 0L, new SqlParam[0]);
+				DynamicObject firstMaterial = AppServiceContext.ViewService.LoadSingle(base.Context, firstMaterialId, materialType);
+				DynamicObject lastMaterial = AppServiceContext.ViewService.LoadSingle(base.Context, lastMaterialId, materialType);
+				customFilter["MtrlNumber"] = firstMaterial;
+				customFilter["MtrlNumber_Id"] = firstMaterial.GetDynamicObjectItemValue("Id", 0L);
+				customFilter["EndMtrlNumber"] = lastMaterial;
+				customFilter["EndMtrlNumber_Id"] = lastMaterial.GetDynamicObjectItemValue("Id", 0L);
 			}
 		}
 
