@@ -94,26 +94,26 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
                 DynamicObject filterParam = filter.FilterParameter.CustomFilter;
                 // 报表临时表
                 string sqlCreateTableString = this.GetCreateTableString();
-                string exsitRptTmpTbl = DBUtils.CreateSessionTemplateTable(this.Context, "TM_PLN_INVRESERVEANALYZERPT", sqlCreateTableString);
+                string existRptTmpTbl = DBUtils.CreateSessionTemplateTable(this.Context, "TM_PLN_INVRESERVEANALYZERPT", sqlCreateTableString);
 
                 // 1.插入报表明细数据
                 List<SqlParam> sqlParams = new List<SqlParam>();
-                string reportDataSql = this.GetDetailDataSql(filter, exsitRptTmpTbl, sqlParams);
+                string reportDataSql = this.GetDetailDataSql(filter, existRptTmpTbl, sqlParams);
                 AppServiceContext.DbUtils.Execute(this.Context, reportDataSql, sqlParams);
 
                 // 2.插入(合计)
                 if (!Convert.ToBoolean(filterParam["NeedTransOnly"]))
                 {
                     List<SqlParam> sqlParamsInv = new List<SqlParam>();
-                    string reportInvSql = this.GetInventoryDataSql(filter, exsitRptTmpTbl, sqlParamsInv);
+                    string reportInvSql = this.GetInventoryDataSql(filter, existRptTmpTbl, sqlParamsInv);
                     AppServiceContext.DbUtils.Execute(this.Context, reportInvSql, sqlParamsInv);
                 }
 
                 // 临时代码修正（调用统一代码问题）
-                this.GetStockLoc(exsitRptTmpTbl);
+                this.GetStockLoc(existRptTmpTbl);
 
                 // 获取 当前临时表中 发料仓库、预设发料仓位
-                var sqlGetStockLoc = string.Format(" SELECT DISTINCT FISSUESTOCKLOCID FROM {0} WHERE FISSUESTOCKLOCID>0 ", exsitRptTmpTbl);
+                var sqlGetStockLoc = string.Format(" SELECT DISTINCT FISSUESTOCKLOCID FROM {0} WHERE FISSUESTOCKLOCID>0 ", existRptTmpTbl);
                 DynamicObjectCollection stockLocInfo = AppServiceContext.DBService.ExecuteDynamicObject(this.Context, sqlGetStockLoc, null);
                 if (!ListUtils.IsEmpty(stockLocInfo))
                 {
@@ -123,7 +123,7 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
                 }
 
                 List<string> lstSql = new List<string>();
-                this.SendDataSql(filter, tableName, lstSql, exsitRptTmpTbl);
+                this.SendDataSql(filter, tableName, lstSql, existRptTmpTbl);
 
                 AppServiceContext.DbUtils.ExecuteBatch(this.Context, lstSql, 200);
 
@@ -144,7 +144,7 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
                 // 报表计算（累计可用量）
                 this.UpdateRptCalData(tableName);
 
-                DBUtils.DropSessionTemplateTable(this.Context, exsitRptTmpTbl);
+                DBUtils.DropSessionTemplateTable(this.Context, existRptTmpTbl);
             }
         }
 

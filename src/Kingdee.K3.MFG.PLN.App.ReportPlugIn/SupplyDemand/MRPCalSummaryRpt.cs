@@ -447,8 +447,8 @@ FCLOSESTOCKQTY,
                     {
                         dyFilter.SetDynamicObjectItemValue("MaterialEnd_Id", lastMaterialId);
                         BaseDataField bf = meta.BusinessInfo.GetField("FMaterialEnd") as BaseDataField;
-                        DynamicObject firstMaterial = AppServiceContext.ViewService.LoadSingle(this.Context, lastMaterialId, material.BusinessInfo.GetDynamicObjectType());
-                        bf.DynamicProperty.SetValue(dyFilter, firstMaterial);
+                        DynamicObject lastMaterial = AppServiceContext.ViewService.LoadSingle(this.Context, lastMaterialId, material.BusinessInfo.GetDynamicObjectType());
+                        bf.DynamicProperty.SetValue(dyFilter, lastMaterial);
                     }
                 }
             }
@@ -1350,13 +1350,13 @@ FBOMID=U2.FMASTERID
             var lst = new List<DynamicObject>();
             foreach (var item in bomExpandOriginalInfos)
             {
-                long matrialId = item.GetDynamicObjectItemValue<long>("FMATERIALID", 0);
+                long materialId = item.GetDynamicObjectItemValue<long>("FMATERIALID", 0);
                 long unitId = item.GetDynamicObjectItemValue<long>("FBASEUNITID", 0);
                 long bomId = item.GetDynamicObjectItemValue<long>("FBOMID", 0);
                 decimal needQty = 0M;
                 var bomInfoRow = (BomForwardSourceDynamicRow)BomForwardSourceDynamicRow.CreateInstance();
                 bomInfoRow.UnitId_Id = unitId;
-                bomInfoRow.MaterialId_Id = matrialId;
+                bomInfoRow.MaterialId_Id = materialId;
                 bomInfoRow.BomId_Id = bomId;
                 bomInfoRow.NeedQty = needQty;
                 bomInfoRow.TimeUnit = "1";
@@ -1452,7 +1452,7 @@ FBOMID=U2.FMASTERID
                 }
             }
             //物料属性
-            string mtrlClsSql = ((object)dyFilter["MtrlCategory"]).ToString();
+            string mtrlClsSql = dyFilter["MtrlCategory"].ToString();
             sbTables.AppendLine("INNER JOIN T_BD_MATERIALBASE TMB ON TMB.FMATERIALID=TM.FMATERIALID ");
             if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(mtrlClsSql))
             {

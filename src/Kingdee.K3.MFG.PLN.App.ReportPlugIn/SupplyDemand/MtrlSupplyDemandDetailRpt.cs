@@ -114,10 +114,10 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn.SupplyDemand
                 return;
             }
             // 通过需求链接Id批量获取关联的源单信息
-            SqlParam para1 = new SqlParam("@ComputeId", KDDbType.AnsiString, this.ComputeId);
+            SqlParam computeIdParam = new SqlParam("@ComputeId", KDDbType.AnsiString, this.ComputeId);
             // 判断是否为模拟需求链接
             sql = " SELECT FISSIMUMRP FROM T_PLN_MRPLOG WHERE FCOMPUTEID=@ComputeId ";
-            string isSimumRp = DBUtils.ExecuteScalar(this.Context, sql, "0", para1);
+            string isSimumRp = DBUtils.ExecuteScalar(this.Context, sql, "0", computeIdParam);
             string reservelink = isSimumRp.Equals("1") ? "T_SIM_RESERVELINK" : "T_MRP_RESERVELINK";
             long[] reservelinkIds = objs.Select(s => s.GetDynamicValue<long>("FRESERVELINKID", 0)).Distinct().ToArray();
             string in_Ids = reservelinkIds.Length.GetSqlWithCardinality("@ReservelinkIds");
@@ -127,7 +127,7 @@ FROM {reservelink} TRE INNER JOIN {in_Ids} TT ON TT.FID=TRE.FID AND TRE.FGENERAT
 ";
             List<SqlParam> paras = new List<SqlParam>();
             paras.Add(new SqlParam("@ReservelinkIds", KDDbType.Udt_inttable, reservelinkIds));
-            paras.Add(para1);
+            paras.Add(computeIdParam);
             var reserveLinks = DBUtils.ExecuteDynamicObject(this.Context, sql, null, null, CommandType.Text, paras.ToArray());
             if (reserveLinks.IsEmpty())
             {
@@ -202,12 +202,12 @@ FROM {reservelink} TRE INNER JOIN {in_Ids} TT ON TT.FID=TRE.FID AND TRE.FGENERAT
                     || endMtrl.IsNullOrEmpty()))
                 {
                     var row = filter.GetParentReportCurrentRow();
-                    object mtrlNum, mtrlNum2;
+                    object mtrlNum, mtrlName;
                     if (!row.IsNullOrEmpty()
                         && row.TryGetValue("FMATERIALNUMBER", out mtrlNum))
                     {
-                        row.TryGetValue("FMATERIALNAME", out mtrlNum2);
-                        string materialNumberRange = $"{mtrlNum}({mtrlNum2})--{mtrlNum}({mtrlNum2})";
+                        row.TryGetValue("FMATERIALNAME", out mtrlName);
+                        string materialNumberRange = $"{mtrlNum}({mtrlName})--{mtrlNum}({mtrlName})";
                         title.AddTitle("FMaterialScope", materialNumberRange);
                     }
                 }
@@ -943,7 +943,7 @@ ORDER BY FDSDATE,FRESERVELINKID ASC ";
             }
             
             long newReservelinkId = 100001;
-            HashSet<long> exsiteId = new HashSet<long>();
+            HashSet<long> existIds = new HashSet<long>();
             
             DataTable dt = new DataTable();
             dt.Columns.Add(new DataColumn("FOLDRESERVELINKID", typeof(long)));
@@ -957,11 +957,11 @@ ORDER BY FDSDATE,FRESERVELINKID ASC ";
             foreach (DynamicObject dyn in dyns)
             {
                 reservelinkId = dyn.GetDynamicValue<long>("FRESERVELINKID");
-                if (exsiteId.Contains(reservelinkId))
+                if (existIds.Contains(reservelinkId))
                 {
                     continue;
                 }
-                exsiteId.Add(reservelinkId);
+                existIds.Add(reservelinkId);
                 row = dt.NewRow();
                 row["FOLDRESERVELINKID"] = reservelinkId;
                 row["FNEWRESERVELINKID"] = newReservelinkId++;
@@ -1012,11 +1012,11 @@ ORDER BY FDSDATE,FRESERVELINKID ASC ";
 
             var ucParas = new List<GetUnitConvertRateArgs>();
             long fakeMtrlId = 1;
-            long dr;
+            long materialId;
             foreach (DynamicObject obj in objs)
             {
-                dr = obj.GetDynamicValue<long>("FMATERIALID");
-                if (dictMtrlInfo.TryGetValue(dr, out row))
+                materialId = obj.GetDynamicValue<long>("FMATERIALID");
+                if (dictMtrlInfo.TryGetValue(materialId, out row))
                 {
                     this.BuildUCParas(row, ucParas, dictUnitKey2UCMtrlId, ref fakeMtrlId);
                 }
@@ -1037,14 +1037,14 @@ ORDER BY FDSDATE,FRESERVELINKID ASC ";
             UnitConvert rule;
             string ucKey;
             long ucMtrlId;
-            DataRow dr1;
+            DataRow newRow;
             string[] parts;
             decimal oriValue, newValue;
             foreach (DynamicObject rp in objs)
             {
                 // 先处理单位转换
-                dr = rp.GetDynamicValue<long>("FMATERIALID");
-                if (!dictMtrlInfo.TryGetValue(dr, out row))
+                materialId = rp.GetDynamicValue<long>("FMATERIALID");
+                if (!dictMtrlInfo.TryGetValue(materialId, out row))
                 {
                     continue;
                 }
@@ -1058,19 +1058,19 @@ ORDER BY FDSDATE,FRESERVELINKID ASC ";
                 {
                     continue;
                 }
-                dr1 = dt.NewRow();
+                newRow = dt.NewRow();
                 // 更新单位转换数量
                 parts = ucKey.Split('|');
-                dr1["FBASEUNITID"] = parts[2];
-                dr1["FBASEUNITNAME"] = parts[3];
+                newRow["FBASEUNITID"] = parts[2];
+                newRow["FBASEUNITNAME"] = parts[3];
                 foreach (string dsQty in dsQtys)
                 {
                     oriValue = rp.GetDynamicValue<decimal>(dsQty);
                     newValue = rule.ConvertQty(oriValue);
-                    dr1[dsQty] = newValue;
+                    newRow[dsQty] = newValue;
                 }
-                dr1["FIDENTITYID"] = rp["FIDENTITYID"];
-                dt.Rows.Add(dr1);
+                newRow["FIDENTITYID"] = rp["FIDENTITYID"];
+                dt.Rows.Add(newRow);
                 if (dt.Rows.Count % 10000 == 0)
                 {
                     this.UpdateRptUCQtysByDt(tableName, dt, dsQtys);

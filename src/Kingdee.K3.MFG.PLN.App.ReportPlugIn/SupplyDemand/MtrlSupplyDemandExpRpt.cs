@@ -687,7 +687,7 @@ FProposalQty decimal(23,10)
             foreach (DynamicObject reportRow in reportData)
             {
                 //重构例外报表头表
-                string reportRelationInterId = ((object)reportRow["FRELATIONINTERID"]).ToString().Trim();
+                string reportRelationInterId = reportRow["FRELATIONINTERID"].ToString().Trim();
                 if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(reportRelationInterId)
                     || reportRelationInterId == "0")//没有生成需求单
                 {
@@ -695,7 +695,7 @@ FProposalQty decimal(23,10)
                 }
 
                 IGrouping<string, DynamicObject> exceptionData;
-                string key = $"{((object)reportRow["FRELATIONFORMID"]).ToString().Trim()}_{reportRelationInterId}_{((object)reportRow["FRELATIONENTRYID"]).ToString().Trim()}";
+                string key = $"{reportRow["FRELATIONFORMID"].ToString().Trim()}_{reportRelationInterId}_{reportRow["FRELATIONENTRYID"].ToString().Trim()}";
                 if (exceptionDataDict.TryGetValue(key, out exceptionData))
                 {
                     IList<DynamicObject> exceptionDatasOrdered = exceptionData.OrderBy(o => o.GetDynamicValue<string>("ExceptionType")).ToList();// 此处排序以后便于对比差异。
@@ -717,17 +717,17 @@ FProposalQty decimal(23,10)
         private void BuildInsertTableRow(DynamicObject reportRow, ExceptionData exceptionRowView, DataTable table)
         {
             // 报表扩展行头数据
-            string relationFormId = ((object)reportRow["FRELATIONFORMID"]).ToString().Trim();
-            string reportRelationInterId = ((object)reportRow["FRELATIONINTERID"]).ToString().Trim();
+            string relationFormId = reportRow["FRELATIONFORMID"].ToString().Trim();
+            string reportRelationInterId = reportRow["FRELATIONINTERID"].ToString().Trim();
             string FRELATIONENTRYID = ObjectUtils.IsNullOrEmptyOrWhiteSpace(reportRow["FRELATIONENTRYID"])
-                ? "0" : ((object)reportRow["FRELATIONENTRYID"]).ToString().Trim();
+                ? "0" : reportRow["FRELATIONENTRYID"].ToString().Trim();
             // 例外记录扩展行头数据
             long materialId = exceptionRowView.MaterialId;
             long orgId = exceptionRowView.OrgId;
-            string materialNumber = ((object)reportRow["FMATERIALNUMBER"]).ToString();
+            string materialNumber = reportRow["FMATERIALNUMBER"].ToString();
             string mtoNo = exceptionRowView.MTONO;
             string FBillNO = exceptionRowView.RelationBillNo;
-            string FBillNOAndSeq = $"{((object)reportRow["FRELATIONFORMID"]).ToString().Trim()}``{exceptionRowView.RelationBillNo}``{FRELATIONENTRYID}";
+            string FBillNOAndSeq = $"{reportRow["FRELATIONFORMID"].ToString().Trim()}``{exceptionRowView.RelationBillNo}``{FRELATIONENTRYID}";
             //例外记录扩展行体数据
             long baseUnitId = exceptionRowView.BaseUnitId;
             long auxPropId = exceptionRowView.AuxPropId;
@@ -980,12 +980,12 @@ FProposalQty decimal(23,10)
             }
             tmpTblSql = sbTmpTbl.ToString();
             // 例外类型过滤
-            string val = ((object)dyFilter["ExceptionType"]).ToString();
+            string val = dyFilter["ExceptionType"].ToString();
             if (!string.IsNullOrWhiteSpace(val))
             {
-                string[] arry = val.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-                sbSql.AppendFormat(" AND T.FADJTYPE IN ('{0}') ", string.Join("','", arry.Select(s => s.Replace("'", "''"))));
-                this.FilterExceptionTypes = new HashSet<string>(arry);
+                string[] exceptionTypes = val.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+                sbSql.AppendFormat(" AND T.FADJTYPE IN ('{0}') ", string.Join("','", exceptionTypes.Select(s => s.Replace("'", "''"))));
+                this.FilterExceptionTypes = new HashSet<string>(exceptionTypes);
             }
 
             // 按运算取值
@@ -1039,12 +1039,12 @@ FProposalQty decimal(23,10)
 
 
                 if (dicParentReportCurrentRow == null) return;
-                long numberfield = Convert.ToInt64(dicParentReportCurrentRow["FMATERIALMASTERID"]);
+                long materialMasterId = Convert.ToInt64(dicParentReportCurrentRow["FMATERIALMASTERID"]);
                 DynamicObjectType dynamicObjectType = ((AppServiceContext.MetadataService.Load(this.Context, "BD_MATERIAL", true) as FormMetadata)).BusinessInfo.GetDynamicObjectType();
-                string strSql = $"SELECT TOP 1 FMATERIALID FROM T_BD_MATERIAL WHERE FMASTERID = {numberfield} ORDER BY FNUMBER";
-                string strSql1 = $"SELECT TOP 1 FMATERIALID FROM T_BD_MATERIAL WHERE FMASTERID = {numberfield} ORDER BY FNUMBER DESC";
-                long materialBeginId = DBUtils.ExecuteScalar<long>(this.Context, strSql, 0);
-                long materialEndId = DBUtils.ExecuteScalar<long>(this.Context, strSql1, 0);
+                string firstMaterialSql = $"SELECT TOP 1 FMATERIALID FROM T_BD_MATERIAL WHERE FMASTERID = {materialMasterId} ORDER BY FNUMBER";
+                string lastMaterialSql = $"SELECT TOP 1 FMATERIALID FROM T_BD_MATERIAL WHERE FMASTERID = {materialMasterId} ORDER BY FNUMBER DESC";
+                long materialBeginId = DBUtils.ExecuteScalar<long>(this.Context, firstMaterialSql, 0);
+                long materialEndId = DBUtils.ExecuteScalar<long>(this.Context, lastMaterialSql, 0);
                 DynamicObject materialBegin = AppServiceContext.ViewService.LoadSingle(this.Context, materialBeginId, dynamicObjectType);
                 DynamicObject materialEnd = AppServiceContext.ViewService.LoadSingle(this.Context, materialEndId, dynamicObjectType);
                 dyFilter["MaterialBegin"] = materialBegin;

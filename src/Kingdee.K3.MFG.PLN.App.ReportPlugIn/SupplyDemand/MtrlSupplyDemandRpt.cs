@@ -411,43 +411,43 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn.SupplyDemand
             string strCondition = StringUtils.GetSqlWithCardinality(arrSourceMtrlIds.Length, "@MtrlMasterIds", 1, true);
 
             List<SqlParam> sqlParams = new List<SqlParam>();
-            SqlParam para2 = new SqlParam("@ComputeId", KDDbType.AnsiString, ComputeId);
+            SqlParam computeIdParam = new SqlParam("@ComputeId", KDDbType.AnsiString, ComputeId);
             sqlParams.Add(new SqlParam("@MtrlMasterIds", KDDbType.udt_inttable, arrSourceMtrlIds));
-            sqlParams.Add(para2);
+            sqlParams.Add(computeIdParam);
 
             StringBuilder sbBuilder = new StringBuilder();
 
             sbBuilder.AppendLine(" SELECT DISTINCT D.FMATERIALID, D.FMATERIALMASTERID, D.FBASEUNITID ");
             sbBuilder.AppendLine(" FROM T_PLN_MTRLDSDETAILDATA D ");
             sbBuilder.AppendFormat(" INNER JOIN {0} TT ON TT.FID=D.FMATERIALMASTERID AND D.FCOMPUTEID=@ComputeId ", strCondition).AppendLine();
-            DynamicObjectCollection dycCollection1 = DBUtils.ExecuteDynamicObject(Context, sbBuilder.ToString(), null, null, CommandType.Text, sqlParams.ToArray());
-            if (ListUtils.IsEmpty(dycCollection1))
+            DynamicObjectCollection dycDemands = DBUtils.ExecuteDynamicObject(Context, sbBuilder.ToString(), null, null, CommandType.Text, sqlParams.ToArray());
+            if (ListUtils.IsEmpty(dycDemands))
             {
                 return lstMtrlMasterIds;
             }
             //2、根据物料ID获取其BOMID、用量
-            long[] arrMtrlIds = dycCollection1.Select(s => s.GetDynamicValue<long>("FMATERIALID")).Distinct().ToArray();
+            long[] arrMtrlIds = dycDemands.Select(s => s.GetDynamicValue<long>("FMATERIALID")).Distinct().ToArray();
             strCondition = StringUtils.GetSqlWithCardinality(arrMtrlIds.Length, "@MtrlIds", 1, true);
             sqlParams.Clear();
             sqlParams.Add(new SqlParam("@MtrlIds", KDDbType.udt_inttable, arrMtrlIds));
-            sqlParams.Add(para2);
+            sqlParams.Add(computeIdParam);
 
             sbBuilder.Clear();
             sbBuilder.AppendLine(" SELECT DISTINCT S.FMATERIALID, S.FBOMID ");
             sbBuilder.AppendLine(" FROM T_MRP_SUPPLYDATA S ");
             sbBuilder.AppendFormat(" INNER JOIN {0} TT ON TT.FID=S.FMATERIALID AND S.FCOMPUTEID=@ComputeId AND S.FBOMID>0 ", strCondition).AppendLine();
-            DynamicObjectCollection dycCollection2 = DBUtils.ExecuteDynamicObject(Context, sbBuilder.ToString(), null, null, CommandType.Text, sqlParams.ToArray());
-            if (ListUtils.IsEmpty(dycCollection2))
+            DynamicObjectCollection dycSupplys = DBUtils.ExecuteDynamicObject(Context, sbBuilder.ToString(), null, null, CommandType.Text, sqlParams.ToArray());
+            if (ListUtils.IsEmpty(dycSupplys))
             {
                 return lstMtrlMasterIds;
             }
 
-            Dictionary<long, DynamicObject> dicSupplys = dycCollection2.GroupBy(g => g.GetDynamicValue<long>("FMATERIALID")).ToDictionary(d => d.Key, v => v.First());
+            Dictionary<long, DynamicObject> dicSupplys = dycSupplys.GroupBy(g => g.GetDynamicValue<long>("FMATERIALID")).ToDictionary(d => d.Key, v => v.First());
 
             DynamicObject dyTempSupply = null;
             List<Tuple<long, long, long>> lstForwardSources = new List<Tuple<long, long, long>>();
             HashSet<string> mHashSet = new HashSet<string>();//去重
-            foreach (DynamicObject dyDemand in dycCollection1)
+            foreach (DynamicObject dyDemand in dycDemands)
             {
                 long materialId = dyDemand.GetDynamicValue<long>("FMATERIALID");
                 if (!dicSupplys.TryGetValue(materialId, out dyTempSupply))
@@ -496,9 +496,9 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn.SupplyDemand
             sbBuilder.AppendLine("FROM T_BD_MATERIAL M");
             sbBuilder.AppendLine("JOIN TABLE(fn_StrSplit(@MtrlIds,',',1)) V");
             sbBuilder.AppendLine("ON V.FID = M.FMATERIALID");
-            SqlParam para3 = new SqlParam("@MtrlIds", KDDbType.udt_inttable, lstTempMaterials.Distinct().ToArray());
+            SqlParam mtrlIdsParam = new SqlParam("@MtrlIds", KDDbType.udt_inttable, lstTempMaterials.Distinct().ToArray());
 
-            using (IDataReader dr = DBUtils.ExecuteReader(this.Context, sbBuilder.ToString(), para3))
+            using (IDataReader dr = DBUtils.ExecuteReader(this.Context, sbBuilder.ToString(), mtrlIdsParam))
             {
                 while (dr.Read())
                 {
@@ -949,18 +949,18 @@ FROM {tableName}";
                 {
                     continue;
                 }
-                DataRow dr2 = dtUPTemp.NewRow();
+                DataRow newRow = dtUPTemp.NewRow();
                 string[] arrUCKeys = strUCKey.Split('|');
-                dr2["FBASEUNITID"] = arrUCKeys[2];
-                dr2["FBASEUNITNAME"] = arrUCKeys[3];
+                newRow["FBASEUNITID"] = arrUCKeys[2];
+                newRow["FBASEUNITNAME"] = arrUCKeys[3];
                 foreach (string itemKey in lstFields)
                 {
                     decimal decValue = itemData.GetDynamicValue<decimal>(itemKey);
                     decimal decConvert = ucItem.ConvertQty(decValue);
-                    dr2[itemKey] = decConvert;
+                    newRow[itemKey] = decConvert;
                 }
-                dr2["FIDENTITYID"] = itemData["FIDENTITYID"];
-                dtUPTemp.Rows.Add(dr2);
+                newRow["FIDENTITYID"] = itemData["FIDENTITYID"];
+                dtUPTemp.Rows.Add(newRow);
                 if (dtUPTemp.Rows.Count % 10000 == 0)
                 {
                     this.UpdateRptUCQtysByDt(tableName, dtUPTemp, lstFields);

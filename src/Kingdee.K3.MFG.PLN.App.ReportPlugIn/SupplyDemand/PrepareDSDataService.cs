@@ -19,24 +19,24 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn.SupplyDemand
         /// 建立需求临时表（全量）
         /// </summary>
         /// <param name="ctx"></param>
-        /// <param name="talbeName"></param>
+        /// <param name="tableName"></param>
         /// <param name="computeId"></param>
-        public void CreateMrpDemandDataTable(Context ctx, string talbeName, string computeId)
+        public void CreateMrpDemandDataTable(Context ctx, string tableName, string computeId)
         {
-            this.CreateMrpDemandDataTable(ctx, talbeName, computeId, string.Empty);
+            this.CreateMrpDemandDataTable(ctx, tableName, computeId, string.Empty);
         }
 
         /// <summary>
         /// 建立需求临时表（新增加物料范围过滤）
         /// </summary>
         /// <param name="ctx"></param>
-        /// <param name="talbeName"></param>
+        /// <param name="tableName"></param>
         /// <param name="computeId"></param>
-        public void CreateMrpDemandDataTable(Context ctx, string talbeName, string computeId, string mtrlFilter)
+        public void CreateMrpDemandDataTable(Context ctx, string tableName, string computeId, string mtrlFilter)
         {
             StringBuilder sql = new StringBuilder();
             sql.AppendLine(@" SELECT T1.FENTRYID, T1.FMATERIALID, FCOMPUTEID, T1.FDATASOURCE, T1.FDEMANDDATE, T1.FSORTDATE, T1.FBASEUNITID, T1.FBASEGROSSQTY, T1.FBASEDEMANDQTY, T1.FRELATIONFORMID, T1.FRELATIONBILLNO, T1.FRELATIONINTERID, T1.FRELATIONENTRYID, T1F.FBOMID, T1F.FMTONO, T1F.FAUXPROPID, T1F.FEXTENDCONTROL, T1F.FDEMANDORGID, T1W.FBASEWRITEOFFQTY ");
-            sql.AppendFormat(" INTO {0} ", talbeName);
+            sql.AppendFormat(" INTO {0} ", tableName);
             sql.AppendLine(@" FROM T_MRP_DEMANDDATA T1 ");
             if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(mtrlFilter))
             {
@@ -124,32 +124,32 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn.SupplyDemand
         /// 建立供应临时表（全量）
         /// </summary>
         /// <param name="ctx"></param>
-        /// <param name="talbeName"></param>
+        /// <param name="tableName"></param>
         /// <param name="computeId"></param>
-        public void CreateMrpSupplyDataTable(Context ctx, string talbeName, string computeId)
+        public void CreateMrpSupplyDataTable(Context ctx, string tableName, string computeId)
         {
-            this.CreateMrpSupplyDataTable(ctx, talbeName, computeId, string.Empty);
+            this.CreateMrpSupplyDataTable(ctx, tableName, computeId, string.Empty);
         }
 
         /// <summary>
         /// 建立供应临时表（新增加物料范围过滤）
         /// </summary>
         /// <param name="ctx"></param>
-        /// <param name="talbeName"></param>
+        /// <param name="tableName"></param>
         /// <param name="computeId"></param>
-        public void CreateMrpSupplyDataTable(Context ctx, string talbeName, string computeId, string mtrlFilter)
+        public void CreateMrpSupplyDataTable(Context ctx, string tableName, string computeId, string mtrlFilter)
         {
             StringBuilder sql = new StringBuilder();
             sql.AppendLine(@"/*dialect*/ ");
             if (ctx.DatabaseType != DatabaseType.MS_SQL_Server)
             {
-                sql.AppendFormat(" CREATE TABLE {0} AS ", talbeName);
+                sql.AppendFormat(" CREATE TABLE {0} AS ", tableName);
             }
 
             sql.AppendLine(@" SELECT T1.FENTRYID, T1.FMATERIALID, FCOMPUTEID, T1.FDATASOURCE, T1.FSUPPLYDATE, T1.FBASEUNITID, T1.FBASETOTALQTY, T1.FRELATIONFORMID, T1.FRELATIONBILLNO, T1.FRELATIONINTERID, T1.FRELATIONENTRYID, T1.FBOMID, T1.FMTONO, T1.FAUXPROPID, T1.FEXTENDCONTROL, T1.FSUPPLYORGID, T1.FINSTOCKORGID ");
             if (ctx.DatabaseType == DatabaseType.MS_SQL_Server)
             {
-                sql.AppendFormat(" INTO {0} ", talbeName).AppendLine();
+                sql.AppendFormat(" INTO {0} ", tableName).AppendLine();
             }
 
             sql.AppendLine(@" FROM T_MRP_SUPPLYDATA T1 ");
