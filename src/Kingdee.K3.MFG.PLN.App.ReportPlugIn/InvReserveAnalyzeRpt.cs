@@ -135,11 +135,11 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
                 DBUtils.Execute(this.Context, sqlIndex);
 
                 // 更新发料仓库名称
-                string updateStokName = string.Format(@"MERGE INTO {0} S USING(
+                string updateStockName = string.Format(@"MERGE INTO {0} S USING(
                 SELECT A.FIDENTITYID,B.FNAME FROM {0} A LEFT JOIN T_BD_STOCK_L B ON A.FISSUESTOCK=B.FSTOCKID AND B.FLOCALEID={1}
                 ) T ON S.FIDENTITYID=T.FIDENTITYID
                 WHEN MATCHED THEN UPDATE SET S.FISSUESTOCKNAME=T.FNAME", tableName, this.Context.UserLocale.LCID.ToString());
-                AppServiceContext.DbUtils.Execute(this.Context, updateStokName);
+                AppServiceContext.DbUtils.Execute(this.Context, updateStockName);
 
                 // 报表计算（累计可用量）
                 this.UpdateRptCalData(tableName);
@@ -530,9 +530,9 @@ namespace Kingdee.K3.MFG.PLN.App.ReportPlugIn
             rt.AddTitle("FLotNoScope", GetTitleScope(filterParam["BeginLotNo"] as DynamicObject, filterParam["EndLotNo"] as DynamicObject));
             //预留类型
             string DemandType = Convert.ToString(filterParam["DemandType"]);
-            string DemandTypesplit = getSplitResult(DemandType);
-            rt.AddTitle("FDemandType", GetEnumName("BOS_ObjectType", "FID", "FNAME", DemandTypesplit));
-            if (DemandTypesplit.Contains("STK_Inventory"))
+            string demandTypeSplit = getSplitResult(DemandType);
+            rt.AddTitle("FDemandType", GetEnumName("BOS_ObjectType", "FID", "FNAME", demandTypeSplit));
+            if (demandTypeSplit.Contains("STK_Inventory"))
             {
                 rt.ToList()[4].TitleValue = rt.ToList()[4].TitleValue.Replace(ResManager.LoadKDString("即时库存", "0151515153519000019537", SubSystemType.MFG),
                     ResManager.LoadKDString("手工锁库", "0151515153519000019633", SubSystemType.MFG));

@@ -153,8 +153,8 @@ FROM {reservelink} TRE INNER JOIN {in_Ids} TT ON TT.FID=TRE.FID AND TRE.FGENERAT
             DynamicObject linkInfo;
             foreach (DynamicObject obj in objs)
             {
-                long reservlinkId = obj.GetDynamicValue<long>("FRESERVELINKID");
-                if (linkDict.TryGetValue(reservlinkId, out linkInfo))
+                long reservelinkId = obj.GetDynamicValue<long>("FRESERVELINKID");
+                if (linkDict.TryGetValue(reservelinkId, out linkInfo))
                 {
                     // 有效链接才会建立源单
                     string entryId = linkInfo.GetDynamicValue<string>("FSRCENTRYID").IsNullOrEmptyOrWhiteSpace() ? "0" : linkInfo.GetDynamicValue<string>("FSRCENTRYID");
